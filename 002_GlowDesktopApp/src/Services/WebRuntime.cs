@@ -1,0 +1,63 @@
+using Microsoft.Web.WebView2.Core;
+namespace GlowDesktop.App.Services;
+public static class WebRuntime
+{
+    /// <summary>
+    /// Every page, asset and font check below expects https on port 443 under this host.
+    /// </summary>
+    public const string Origin = "https://glowdesktop.local", Page = Origin + "/index.html";
+    public static string DataDirectory { get; set; } = Core.ProductData.DirectoryPath;
+    static Task<CoreWebView2Environment>? environment;
+    static Task<CoreWebView2Environment>? bufferedEnvironment, bufferedGpuEnvironment;
+    /// <summary>
+    /// One slot, so only one controller starts at a time.
+    /// </summary>
+    internal static readonly SemaphoreSlim ControllerStartup = new(1, 1);
+    /// <summary>
+    /// These flags keep rendering going while the window is hidden or covered.
+    /// </summary>
+    const string BufferedFlags = "--disable-backgrounding-occluded-windows --disable-renderer-backgrounding --disable-features=CalculateNativeWinOcclusion";
+    public static void MapFontFolders(CoreWebView2 core)
+    {
+        Directory.CreateDirectory(FontCatalog.CacheDirectory);
+        core.SetVirtualHostNameToFolderMapping("bundled-fonts.glowdesktop.local", FontCatalog.BundleDirectory, CoreWebView2HostResourceAccessKind.Allow);
+        core.SetVirtualHostNameToFolderMapping("cached-fonts.glowdesktop.local", FontCatalog.CacheDirectory, CoreWebView2HostResourceAccessKind.Allow);
+    }
+    /// <summary>
+    /// The path must be a slash, a 40 character hash and ".ttf", 45 characters in all, and that
+    /// hash must name a known font file.
+    /// </summary>
+    public static bool IsFont(string address)
+        => Uri.TryCreate(address, UriKind.Absolute, out var u) && u.Scheme == "https"
+            && u is { Host: "bundled-fonts.glowdesktop.local" or "cached-fonts.glowdesktop.local", Port: 443, UserInfo: "", Query: "", Fragment: "" }
+            && u.AbsolutePath.Length == 45 && u.AbsolutePath.EndsWith(".ttf", StringComparison.Ordinal)
+            && FontCatalog.FileForHash(u.AbsolutePath[1..^4]) != null;
+    /// <summary>
+    /// The task is cached, so every caller shares one environment and its startup cost.
+    /// </summary>
+    public static Task<CoreWebView2Environment> EnvironmentAsync()
+    {
+        return environment ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(DataDirectory, "web-cache"),
+            new CoreWebView2EnvironmentOptions("--disable-gpu"));
+    }
+    /// <summary>
+    /// Each acceleration mode uses its own cache folder, so the GPU and non-GPU environments never
+    /// share a data directory.
+    /// </summary>
+    public static Task<CoreWebView2Environment> BufferedEnvironmentAsync()
+    {
+        if (!GraphicsCompatibility.AccelerationEnabled)
+            return bufferedEnvironment ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(DataDirectory, "web-frames-cache"),
+                new CoreWebView2EnvironmentOptions("--disable-gpu --disable-gpu-compositing " + BufferedFlags));
+        return bufferedGpuEnvironment ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(DataDirectory, "web-gpu-frames-cache"),
+        new CoreWebView2EnvironmentOptions(BufferedFlags));
+    }
+    public static bool IsPage(string uri)
+        => Uri.TryCreate(uri, UriKind.Absolute, out var u) && u.Scheme == "https" && u is { Host: "glowdesktop.local", Port: 443, AbsolutePath: "/index.html", Query: "", UserInfo: "", Fragment: "" };
+    /// <summary>
+    /// Only these four fixed paths are allowed; anything with a query or fragment is refused.
+    /// </summary>
+    public static bool IsAsset(string uri)
+        => Uri.TryCreate(uri, UriKind.Absolute, out var u) && u.Scheme == "https" && u is { Host: "glowdesktop.local", Port: 443, Query: "", UserInfo: "", Fragment: "" }
+            && u.AbsolutePath is "/index.html" or "/app.js" or "/app.css" or "/DoppioOne.ttf";
+}
