@@ -48,7 +48,7 @@ public static class AiRedesign
             FontSize = l.Type != "text" && l.FontSize == 0 ? 24 : l.FontSize,
             SweepAngle = l.Type != "arc" && l.SweepAngle == 0 ? 270 : l.SweepAngle
         }).ToList();
-        VisualLayer.Validate(parsed, 32, allowMedia: true);
+        VisualLayer.Validate(parsed, 32, live: true);
         var widget = current.Widgets.SingleOrDefault(w => w.Id == id) ?? throw new InvalidDataException("Select an existing widget.");
         var design = DesignCatalog.Resolve(widget);
         var previousLayers = design.Layers ?? [];

@@ -213,11 +213,11 @@ public static class CompositionRules
                 {
                     var box = new ArtBox(Math.Round(x, 3), Math.Round(y, 3), b.Width, b.Height);
                     if (!Clear(box)) continue;
-                    // Score is the squared distance from the planned position plus detail weighted
-                    // by 0.04, so nearby calm space wins over distant calm space. Without a scene
+                    // Score is the squared distance from the planned position plus sampled detail cost
+                    // weighted by 0.04, so nearby calm space wins over distant calm space. Without a scene
                     // map only distance counts.
                     var distance = Math.Pow(box.X - b.X, 2) + Math.Pow(box.Y - b.Y, 2);
-                    var detail = map is null ? 0 : SceneAnalysis.Sample(map, box).Detail;
+                    var detail = map is null ? 0 : SceneAnalysis.Sample(map, box).Cost;
                     options.Add((box, distance + detail * 0.04));
                 }
             // An empty option list means the widget's size cannot fit anywhere clear; the size is

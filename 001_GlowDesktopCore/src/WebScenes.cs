@@ -40,7 +40,6 @@ public static class WebScenes
     private static WidgetSpec Make(string name, string title, double x, double y, double width, double height)
         => new("web-" + name, "countdown", title, x, y, width, height, "",
             Design: new("poster", "none", "primary", "none", 1, 1,
-                TextSize: 18, LineHeight: 1, Tracking: 12,
                 Composition: "preset", Web: Example(name)),
             Behavior: new("countdown"),
             "A premium cozy countdown with thoughtful typography and layered artwork.");

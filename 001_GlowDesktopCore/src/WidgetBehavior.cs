@@ -19,4 +19,8 @@ public sealed record WidgetBehavior(
     string Unit = "",
     List<ChecklistItem>? Items = null,
     bool Running = false,
-    double RemainingSeconds = 25 * 60);
+    double RemainingSeconds = 25 * 60)
+{
+    /// <summary>A checklist with items, every one done.</summary>
+    public bool Complete { get; init; }
+}
