@@ -98,7 +98,7 @@ public sealed class CommunityImageCodec : IDisposable
 				if (!message.RootElement.TryGetProperty("id", out JsonElement id) ||
 					!id.TryGetInt32(out int responseId) || responseId != sequence)
 					return;
-				if (message.RootElement.TryGetProperty("error", out _))
+				if (message.RootElement.TryGetProperty("error", out JsonElement _))
 				{
 					pending?.TrySetException(new InvalidDataException(
 						"Image conversion failed. Your local wallpaper is unchanged."));
