@@ -61,13 +61,13 @@ public static class WebReadings
             {
                 type = "update",
                 revision,
-                text,
-                checklist = WidgetBehaviors.Resolve(widget).Items ?? [],
+                readings = text,
+                items = WidgetBehaviors.Resolve(widget).Items ?? [],
                 progress = reading.Progress,
                 series = new { cpu = telemetry.CpuHistory, download = telemetry.DownloadHistory, upload = telemetry.UploadHistory },
-                metrics = new { cpu = telemetry.Cpu / 100.0, memory = telemetry.Memory / 100.0, disk = telemetry.Disk / 100.0, second = now.Second / 60.0, minute = now.Minute / 60.0, hour = now.Hour / 24.0, progress = reading.Progress },
+                fractions = new { cpu = telemetry.Cpu / 100.0, memory = telemetry.Memory / 100.0, disk = telemetry.Disk / 100.0, seconds = now.Second / 60.0, minute = now.Minute / 60.0, hour = now.Hour / 24.0, progress = reading.Progress },
                 calendar = new { year = now.Year, month = now.Month, day = now.Day, firstDay = (int)new DateTime(now.Year, now.Month, 1).DayOfWeek, days = DateTime.DaysInMonth(now.Year, now.Month) },
-                showMeters = telemetry.MotionEnabled && design.Motion != "none"
+                motion = telemetry.MotionEnabled && design.Motion != "none"
             };
         // Only text layers get style tokens; their index is kept from the full layer list so
         // "layer:" keys match positions in layers.
@@ -90,10 +90,10 @@ public static class WebReadings
         return new
         {
             type = "render", revision,
-            web = design.Web, text, colors, tokens,
+            web = design.Web, readings = text, colors, tokens,
             textStyles = design.TextStyles,
             fonts = FontCatalog.WebFaces(theme with { Widgets = [widget] }),
-            checklist = WidgetBehaviors.Resolve(widget).Items ?? [],
+            items = WidgetBehaviors.Resolve(widget).Items ?? [],
             progress = reading.Progress,
             progressKind = widget.Kind,
             variant = design.Variant,
@@ -101,7 +101,7 @@ public static class WebReadings
             layers = design.Layers ?? [],
             thresholdType = WidgetBehaviors.Resolve(widget).Type,
             series = new { cpu = telemetry.CpuHistory, download = telemetry.DownloadHistory, upload = telemetry.UploadHistory },
-            metrics = new { cpu = telemetry.Cpu / 100.0, memory = telemetry.Memory / 100.0, disk = telemetry.Disk / 100.0, second = now.Second / 60.0, minute = now.Minute / 60.0, hour = now.Hour / 24.0, progress = reading.Progress },
+            fractions = new { cpu = telemetry.Cpu / 100.0, memory = telemetry.Memory / 100.0, disk = telemetry.Disk / 100.0, seconds = now.Second / 60.0, minute = now.Minute / 60.0, hour = now.Hour / 24.0, progress = reading.Progress },
             calendar = new { year = now.Year, month = now.Month, day = now.Day, firstDay = (int)new DateTime(now.Year, now.Month, 1).DayOfWeek, days = DateTime.DaysInMonth(now.Year, now.Month) },
             width = widget.Width * 1600.0, height = widget.Height * 900.0,
             font = design.Font ?? theme.Font, opacity = design.Opacity,
@@ -111,7 +111,7 @@ public static class WebReadings
             scale = design.Scale,
             surface = design.Surface,
             customBackground = design.Background is not null,
-            showMeters = telemetry.MotionEnabled && design.Motion != "none"
+            motion = telemetry.MotionEnabled && design.Motion != "none"
         };
     }
 }

@@ -55,7 +55,12 @@ public sealed partial class BehaviorEditorWindow : Window
         type.SelectionChanged += Visibility; Visibility(null, null!);
         var save = new Button { Content = "Keep function settings", IsDefault = true };
         panel.Children.Add(save);
-        save.Click += (_, _) =>
+        // A blank or unparsable number (or deadline) is shown in the status text, and the dialog
+        // stays open.
+        double number(string text) => double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed
+            : throw new FormatException(text.Trim().Length == 0 ? "Fill in every number field." : $"\"{text.Trim()}\" is not a number.");
+        save.Click += (_, _) => { try { Save(); } catch (FormatException error) { status.Text = error.Message; } };
+        void Save()
         {
             var kind = (string)type.SelectedItem;
             // An empty box gives a null deadline, meaning the countdown uses the duration instead.
@@ -70,7 +75,7 @@ public sealed partial class BehaviorEditorWindow : Window
             // Saving always marks the widget as "utility" and stores the behavior as not running.
             // A negative goal is clamped to 0. A checklist is complete only when it has items and
             // every one is done.
-            Result = widget with { Kind = "utility", Behavior = new WidgetBehavior(kind, deadline, number(duration.Text), number(value.Text), Math.Max(0, number(goal.Text)), unit.Text, checks, false, number(duration.Text)) { Complete = kind == "checklist" && checks.Count > 0 && checks.All(i => i.Done) } };
+            Result = widget with { Kind = "utility", Behavior = new WidgetBehavior(kind, deadline, (int)number(duration.Text), number(value.Text), Math.Max(0, number(goal.Text)), unit.Text, checks, false, number(duration.Text)) { Complete = kind == "checklist" && checks.Count > 0 && checks.All(i => i.Done) } };
             DialogResult = true;
         };
     }

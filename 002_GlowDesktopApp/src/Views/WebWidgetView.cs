@@ -437,6 +437,26 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
         return image;
     }
 
+    /// <summary>
+    /// Shows the spec in this view, waits for the page to paint it and for its fonts, then returns
+    /// the page's text overlap measurement (MainWindow's metrics script: overlap, outside, texts,
+    /// backgroundOpacity, contentOpacity…).
+    /// </summary>
+    public async Task<JsonDocument> CollisionJsonAsync(WidgetSpec spec, ThemeManifest palette)
+    {
+        var painted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        void Painted(object? sender, CoreWebView2WebMessageReceivedEventArgs e) { if (WebProtocol.MessageKind(e.WebMessageAsJson) == "rendered") painted.TrySetResult(); }
+        browser.CoreWebView2.WebMessageReceived += Painted;
+        try
+        {
+            Update(spec, palette);
+            await painted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally { browser.CoreWebView2.WebMessageReceived -= Painted; }
+        await browser.CoreWebView2.ExecuteScriptAsync("document.fonts.ready.then(()=>true)");
+        return JsonDocument.Parse(await browser.CoreWebView2.ExecuteScriptAsync(MainWindow.MetricsScript));
+    }
+
     private void HostClosing(object? sender, CancelEventArgs args)
     {
         // Another Closing handler may cancel the close; the browser is released only when the
