@@ -20,15 +20,15 @@ public partial class MainWindow : Window
     /// has drawn, measure three window states, then write screenshots and efficiency.json. Any
     /// failed check throws and ends the run before the output files are written.
     /// </summary>
-    public async Task RunSmokeAsync()
+    public async Task ProfileWebEfficiency()
     {
         current = WebScenes.Studio with
         {
             Widgets = new List<WidgetSpec>
             {
-                new("clock", "clock", "Clock", .04, .08, .35, .25, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, WebSpecFor("Text", new { source = "time", style = "display" }))),
-                new("note", "note", "Note", .04, .47, .35, .25, "Keep your focus.", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, WebSpecFor("Text", new { source = "userText", style = "heading" }))),
-                new("calendar", "calendar", "Calendar", .55, .05, .35, .36, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, WebSpecFor("Calendar", new { view = "month" }))),
+                new("clock", "clock", "Clock", .04, .08, .35, .25, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, SingleNodeSpec("Text", new { source = "time", style = "display" }))),
+                new("note", "note", "Note", .04, .47, .35, .25, "Keep your focus.", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, SingleNodeSpec("Text", new { source = "userText", style = "heading" }))),
+                new("calendar", "calendar", "Calendar", .55, .05, .35, .36, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, SingleNodeSpec("Calendar", new { view = "month" }))),
                 new("performance", "performance", "System", .55, .5, .35, .36, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null,
                 new("root", new()
                 {

@@ -18,7 +18,7 @@ namespace GlowDesktop.App;
 
 public partial class MainWindow : Window
 {
-    private async Task RunWebEngineSmokeInner()
+    private async Task UnifiedEngineSmoke()
     {
         var unified=WidgetBehaviors.Prepare(WebScenes.Studio,DateTimeOffset.UtcNow);
         using var view=new WebWidgetView(unified.Widgets[0],unified,telemetry){Width=640,Height=360};
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             {
                 // Only the "note" design gets sample text; every other design is checked for
                 // overlap with empty text.
-                WidgetSpec sample=WebMigration.Ensure(new("instrument",name,"Live instrument",.05,.05,.4,.4,name=="note"?"A quiet moment, shaped around your day.":"",new(variant,"none","primary","none",.8,1,null,null,null,null,null,"Doppio One",18,1,20,true)));
+                WidgetSpec sample=WebMigration.Ensure(new WidgetSpec("instrument",name,"Live instrument",.05,.05,.4,.4,name=="note"?"A quiet moment, shaped around your day.":"",new(variant,"none","primary","none",.8,1,null,null,null,null,null,"Doppio One",18,1,20,true)));
                 using JsonDocument layout=await view.CollisionJsonAsync(sample,unified);
                 if(layout.RootElement.GetProperty("overlap").GetBoolean()||layout.RootElement.GetProperty("outside").GetBoolean()) throw new Exception("Migrated layout overlapped: "+name+"/"+variant);
                 string charts=await view.Core.ExecuteScriptAsync("[...document.querySelectorAll('.live-chart')].map(e=>({source:e.dataset.source,samples:Number(e.dataset.samples)}))");

@@ -5,7 +5,7 @@ public partial class MainWindow : Window
     private void VerifyCustomization()
     {
         // Prove that the bundled text stack actually resolves Doppio One on this computer.
-        if(!new Typeface(FontCatalog.Resolve("Doppio One")).TryGetGlyphTypeface(out var glyphs) || !glyphs.FamilyNames.Values.Any(n=>n=="Doppio One"))throw new InvalidOperationException("Doppio One resolved to a fallback font.");
+        if(!new Typeface(FontCatalog.Resolve("Doppio One"),FontStyles.Normal,FontWeights.Normal,FontStretches.Normal).TryGetGlyphTypeface(out var glyphs) || !glyphs.FamilyNames.Values.Any(n=>n=="Doppio One"))throw new InvalidOperationException("Doppio One resolved to a fallback font.");
         // Make sure the scene's typeface is installed.
         FontCatalog.EnsureAvailable(StudioScenes.Canopy);
         // Exercise the visible live-time path with real telemetry.

@@ -276,7 +276,7 @@ namespace GlowDesktop.App
             if (e.Key == Key.Enter)
             {
                 e.Handled = true;
-                await GeneratePreview(sender, new RoutedEventArgs());
+                await GenerateAsync(sender, new RoutedEventArgs(), false);
             }
             else if (e.Key == Key.R && selectedWidgetId is not null && generation is null)
             {
@@ -297,58 +297,7 @@ namespace GlowDesktop.App
             }
         }
 
-        private async void Generate_Click(object sender, RoutedEventArgs e) => await GeneratePreview(sender, e);
-
-        private async Task GeneratePreview(object sender, RoutedEventArgs e, bool keepWallpaper = false)
-        {
-            if (sender is WPFButton button) button.IsEnabled = false;
-            var attemptSeed = Guid.NewGuid().ToString("N");
-            var cancellation = new CancellationTokenSource();
-            // Setting generation disables most actions through RefreshActions and marks a request
-            // as running until the finally block clears it.
-            generation = cancellation;
-            GenerationMessage.Text = "Reading your desktop…";
-            GenerationHint.Text = selectedWidgetId is null ? "No fixed seed selected: the AI explores a distinct scene." : "Working on " + (selectedWidgetId == "*" ? "whole-desktop" : current.Widgets.FirstOrDefault(w => w.Id == selectedWidgetId)?.Title ?? selectedWidgetId) + " only.";
-            GenerationPanel.Visibility = WPFVisibility.Visible;
-            PreviewBadge.Text = "Generating";
-            RefreshActions();
-            try
-            {
-                string prompt = PromptBox.Text.Trim();
-                bool auto = AutoMode.IsChecked == true;
-                if (prompt.Length == 0 && !auto) throw new InvalidOperationException("Describe an Xbox component, or enable Try again.");
-                var host = new CodexThemeClient(runner);
-                var falback = new ApiThemeClient();
-                var ai = new ConfiguredThemeClient(settings, host.Available ? host : null, falback);
-                var vault = new DesignerBrandAssetVault(Path.Combine(dataDirectory, "brand-assets"));
-                // Assets from the prompt text and from any URL in it are combined and capped at 24
-                // references.
-                var assets = vault.ForPrompt(prompt).Concat(await vault.ForUrlAsync(prompt, cancellation.Token)).Take(24).ToArray();
-                if (assets.Length > 0) AddMessage("Xbox brand assets", assets.Length + " bundled asset reference(s) attached from your Xbox Brand Assets 3.23.41 collection. Downloaded assets remain uncopied.", false);
-                var generator = new ThemeGenerator(ai, library, new ThemeValidator(), promptRepair: new AlternatePassRepairStrategy(new ApiThemeClient()), assetResolver: new UriBrandAssetResolver(new[] { new XboxBrandAssetResolver(vault), falback }));
-                // The random style preference is used only for a first auto-mode generation with
-                // no earlier preview history; every other generation uses Auto.
-                StylePreference preferredStyle = auto && previewHistory.Count == 0 ? AllowSurpriseWarmStyle.RandomPreferenceFor(prompt, () => random.Next(2) == 0) : StylePreference.Auto;
-                var result = selectedWidgetId is null ? await generator.GenerateAsync(prompt, auto, cancellation.Token, attemptSeed, preferredStyle) : await generator.RegenerateWidgetAsync(current, selectedWidgetId, prompt, cancellation.Token, attemptSeed);
-                    // The previous preview is pushed only after generation succeeds, so preview
-                    // undo never holds a theme for a failed or canceled request.
-                    previewHistory.Push(current);
-                // With keepWallpaper, only the pattern and colors come from the result; the
-                // current wallpaper's base is kept.
-                if (keepWallpaper) result = result with { Wallpaper = current.Wallpaper with { Pattern = result.Wallpaper.Pattern, Colors = result.Wallpaper.Colors, Base = current.Wallpaper.Base } };
-                current = result;
-                // Clearing the cached reference forces a full render even if the result were the
-                // same instance.
-                lastPreviewTheme = null;
-                RenderPreview();
-                Status(result.Name + " — generated on this PC. Preview first; nothing changes until you apply.");
-                AddMessage("Designer", "I created " + result.Name + ". Tweak the prompt and regenerate as many times as you need.", true, $"{result.Widgets.Count} widget(s) · provider-owned wallpaper/art · {Path.GetFileName(ai.LastResponsePath ?? "no trace")}");
-                SaveDraft();
-            }
-            catch (OperationCanceledException) { Status("Generation canceled. Your current preview is unchanged.", true); AddMessage("Generation", "Canceled. Nothing changed.", true); }
-            catch (Exception ex) { ReportDesignFailure(ex, "Generation stopped"); Status(ex.Message, true); }
-            finally { generation = null; GenerationPanel.Visibility = WPFVisibility.Collapsed; if (sender is WPFButton b) b.IsEnabled = true; cancellation.Dispose(); RefreshActions(); }
-        }
+        private async void Generate_Click(object sender, RoutedEventArgs e) => await GenerateAsync(sender, e, false);
 
         private void ReportDesignFailure(Exception error, string title)
         {

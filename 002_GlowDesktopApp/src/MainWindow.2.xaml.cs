@@ -169,7 +169,7 @@ public partial class MainWindow : Window
                 var button = new Button { Content = label, FontSize = 11, Padding = new Thickness(9, 6, 9, 6), Margin = new Thickness(0, 5, 7, 0), IsEnabled = generation is null };
                 // The lambda captures this render's selected widget, but only its Id is used, so
                 // the action works on whatever version of that widget is current when clicked.
-                button.Click += (_, _) => ActOnWidget(selected.Id, action, promote: false);
+                button.Click += (_, _) => ActOnWidget(selected.Id, action, desktop: false);
                 WidgetActions.Children.Add(button);
             }
         PhotoCreditPanel.Visibility = current.Wallpaper.Credit is null ? Visibility.Collapsed : Visibility.Visible;

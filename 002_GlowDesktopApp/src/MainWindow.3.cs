@@ -16,7 +16,7 @@ public partial class MainWindow : Window {
       // Serializes as {"actions":[{"type":"stop","detail":{"text":...}}]}, with names kept as
       // written.
       var body = new {
-        actions = new[] { new { type = "stop", detail = new { text = adb } } }
+        actions = new[] { new { type = "stop", detail = new { text = artwork } } }
       };
       return new HttpResponseMessage(System.Net.HttpStatusCode.OK) {
         Content = new StringContent(JsonSerializer.Serialize(body)) };

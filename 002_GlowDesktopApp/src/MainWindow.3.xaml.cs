@@ -65,23 +65,23 @@ public partial class MainWindow : Window
             // the editor time to lay out its controls.
             var dialog = Dispatcher.InvokeAsync(editor.ShowDialog);
             await Task.Delay(500);
-            var controls = Descendants(editor).ToArray();
+            var controls = VisualDescendants(editor).ToArray();
             var search = controls.OfType<TextBox>().Single(c => AutomationProperties.GetName(c) == "Search font library");
             var picker = controls.OfType<ComboBox>().Single(c => AutomationProperties.GetName(c) == "Font family");
-            search.Text = "Cormorant Garamond";
+            search.Text = "Fraunces";
             // Typing a search must narrow the list to at most four entries and must not change the
             // widget's font until one is picked.
-            if (picker.Items.Count > 4 || !picker.Items.Contains("Cormorant Garamond")
+            if (picker.Items.Count > 4 || !picker.Items.Contains("Fraunces")
                 || editor.Result.Widgets.First(w => w.Id == source.Id).Design?.Font != source.Design?.Font)
                 throw new Exception("Font search changed the design or failed to filter.");
-            picker.SelectedItem = "Cormorant Garamond";
+            picker.SelectedItem = "Fraunces";
             var button = controls.OfType<Button>().Single(b => b.Content as string == "Keep this design");
             button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // Waits up to 5 s (50 × 100 ms) for the editor to close after the keep button.
             for (var i = 0; i < 50 && editor.IsVisible; i++) await Task.Delay(100);
             var chosen = editor.Result.Widgets.First(w => w.Id == source.Id);
             // A font change must leave the widget's kind and behavior as they were.
-            if (editor.IsVisible || chosen.Design?.Font != "Cormorant Garamond"
+            if (editor.IsVisible || chosen.Design?.Font != "Fraunces"
                 || chosen.Kind != source.Kind || chosen.Behavior != source.Behavior)
                 throw new Exception("Font selection did not apply while preserving function.");
             // Awaiting the dispatcher operation ensures ShowDialog has returned before the finally

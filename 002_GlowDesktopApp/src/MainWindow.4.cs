@@ -15,19 +15,19 @@ namespace GlowDesktop.App;
 
 public partial class MainWindow : Window
 {
+    string? Argument(string name)
+    {
+        // A flag given as the last argument has no value and counts as absent.
+        int index = Array.IndexOf(arguments, name);
+        return index >= 0 && index + 1 < arguments.Length ? arguments[index + 1] : null;
+    }
+
     /// <summary>
     /// Smoke run: builds a before state, recomposes or replays it, captures both, then throws on
     /// the first broken guarantee, so result.json is written only when every check passed.
     /// </summary>
-    private async Task RunSmokeTestAsync()
+    private async Task CompositionTest()
     {
-        string? Argument(string name)
-        {
-            // A flag given as the last argument has no value and counts as absent.
-            int index = Array.IndexOf(arguments, name);
-            return index >= 0 && index + 1 < arguments.Length ? arguments[index + 1] : null;
-        }
-
         string productDirectory = ProductData.DirectoryPath;
         diagnosticSettings = new SettingsStore(productDirectory).Load();
         current = ThemeCodec.Parse(
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            await GeneratePreview(this, new RoutedEventArgs(), false);
+            await GenerateAsync(this, new RoutedEventArgs(), false);
         }
 
         // If current is still the same reference, nothing was produced, and the status text
@@ -150,12 +150,12 @@ public partial class MainWindow : Window
             var regions = JsonSerializer.Deserialize<List<ProtectedTestRegion>>(File.ReadAllText(expectedRegions), ThemeCodec.Json)!
                 .Select(region => new
                 {
-                    name = region.Name,
+                    name = region.Label,
                     hits = current.Widgets
-                        .Where(w => w.X < region.X + region.Width
-                            && region.X < w.X + w.Width
-                            && w.Y < region.Y + region.Height
-                            && region.Y < w.Y + w.Height)
+                        .Where(w => w.X < region.Bounds.X + region.Bounds.Width
+                            && region.Bounds.X < w.X + w.Width
+                            && w.Y < region.Bounds.Y + region.Bounds.Height
+                            && region.Bounds.Y < w.Y + w.Height)
                         .Select(w => w.Id)
                         .ToArray()
                 })
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
         // This prompt asks, in romanized Urdu, for a transparent background with the text left
         // visible, testing that a scoped restyle touches only the selected widget.
         PromptBox.Text = "is widget ka bg transparent kardo texts visible rahay";
-        await GeneratePreview(this, new RoutedEventArgs(), false);
+        await GenerateAsync(this, new RoutedEventArgs(), false);
 
         WidgetSpec restyled = current.Widgets.Single(w => w.Id == selected.Id);
         // Transparency must reach exactly 0 for background and 1 for content, and behavior must be

@@ -220,7 +220,7 @@ public partial class MainWindow : Window
         SelectWidget(null);
         CreateMode.IsChecked = true;
         PromptBox.Text = SurprisePrompt;
-        await GeneratePreview(sender, e, true);
+        await GenerateAsync(sender, e, true);
     }
 
     // Launch smoke mode gathers renderer data without entering the shell.
@@ -278,7 +278,7 @@ public partial class MainWindow : Window
         await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         if (telemetry.AnimationSubscribers != baseline)
             throw new InvalidOperationException("Preview animation subscriptions leaked.");
-        var editor = new DesignEditorWindow(current, telemetry) { Owner = this };
+        var editor = new DesignEditorWindow(current, telemetry, selectedWidgetId) { Owner = this };
         editor.Show();
         editor.UpdateLayout();
         await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         var after = DesignImage(current, 640, 360);
         // Two frames 200 ms apart must differ somewhere in their pixels, or the animated
         // compositions are not advancing.
-        if (Pixels(before).AsSpan().SequenceEqual(Pixels(after))) throw new InvalidOperationException("Animated compositions did not advance.");
+        if (PixelBytes(before).AsSpan().SequenceEqual(PixelBytes(after))) throw new InvalidOperationException("Animated compositions did not advance.");
         SaveImage(before, SmokeOutput("motion-a.png"));
         SaveImage(after, SmokeOutput("motion-b.png"));
         // The variant list is flattened into (kind, variant) pairs, which are laid out four to a

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         var prompt = PromptBox.Text.Trim();
         if (prompt.Length == 0)
         {
-            Status("Describe the desktop you'd like to create.", isError: false);
+            Status("Describe the desktop you'd like to create.", error: false);
             PromptBox.Focus();
             return;
         }
@@ -56,8 +56,8 @@ public partial class MainWindow : Window
                 RenderPreview();
                 SaveDraft();
                 PromptBox.Clear();
-                AddMessage("GLOWDESKTOP", request.Description);
-                Status(request.Description, isError: false);
+                AddMessage("GLOWDESKTOP", request.Description, true);
+                Status(request.Description, error: false);
                 return;
             }
             // Diagnostic settings, when present, take precedence over the stored ones.
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
             if (string.IsNullOrEmpty(key) || string.IsNullOrWhiteSpace(stored.Ai.Model))
             {
                 Settings_Click(sender, e);
-                Status("Add a model and key, then generate your preview.", isError: false);
+                Status("Add a model and key, then generate your preview.", error: false);
                 return;
             }
 
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             ((ContentControl)GenerateButton).Content = "Designing your desktop…";
             CancelButton.Visibility = Visibility.Visible;
             AddMessage("YOU", prompt, false);
-            Status($"Designing with {new Uri(stored.Ai.Endpoint).Host}…", isError: false);
+            Status($"Designing with {new Uri(stored.Ai.Endpoint).Host}…", error: false);
 
             int compositionStep = 0, artworkStep = 0;
             lastGenerationCreated = false;
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
                         ? "The visual world is already right; improving the tasteful design details…"
                         : value.Action == "create_wallpaper"
                             ? "Shaping a new dreamlike backdrop around the design…"
-                            : "The wallpaper has been chosen; arranging the widget symphony…", isError: false);
+                            : "The wallpaper has been chosen; arranging the widget symphony…", error: false);
                 }),
                 InspectDesignConcept = arguments.Contains("--composition-test")
                     ? path => File.Copy(path,
@@ -110,7 +110,7 @@ public partial class MainWindow : Window
                 generation.Token, selectedWidgetId,
                 RefineMode.IsChecked == true ? "edit" : AutoMode.IsChecked == true ? "auto" : "new",
                 wallpaper, FontCatalog.ForRequest(prompt, current),
-                message => Dispatcher.Invoke(() => Status(message, isError: false)));
+                message => Dispatcher.Invoke(() => Status(message, error: false)));
             // Copied at once because the refinement pass below reuses the same client and would
             // replace these warnings.
             var qualityWarnings = client.LastQualityWarnings.ToArray();
@@ -143,13 +143,13 @@ public partial class MainWindow : Window
             if (applyWallpaper && created1 && created.Wallpaper.Pattern == "image" &&
                 photoWarning is null)
             {
-                Status("Matching new widgets to the selected wallpaper…", isError: false);
+                Status("Matching new widgets to the selected wallpaper…", error: false);
                 var analysis = WallpaperAnalysis.Read(created, AiThemeClient.CanSendWallpaper(stored.Ai));
                 try
                 {
                     var refined = await client.GenerateWebThemeAsync(stored.Ai, key, "Refine this newly created theme to match the actual wallpaper analysis/attachment. Recompose this desktop around the ACTUAL wallpaper. Plan positions and sizes first, preserve every widget function, title, saved text and explicit user color/font requests. Arrange widgets in quiet space, then redesign their inner layouts. Keep wallpaper unchanged. Original request: " + prompt,
                         created, generation.Token, null, "edit", analysis, FontCatalog.ForRequest(prompt, created),
-                        message => Dispatcher.Invoke(() => Status(message, isError: false)));
+                        message => Dispatcher.Invoke(() => Status(message, error: false)));
                     // The refined design is only taken when the pass chose to recompose.
                     if (client.LastComposition is { Action: "recompose" })
                         created = refined;
@@ -204,9 +204,9 @@ public partial class MainWindow : Window
             SaveDraft();
             UiMotion.Reveal(PreviewCanvas);
             PromptBox.Clear();
-            AddMessage("GLOWDESKTOP", created.Description);
+            AddMessage("GLOWDESKTOP", created.Description, true);
             foreach (var note in qualityWarnings)
-                AddMessage("PREVIEW NOTE", note);
+                AddMessage("PREVIEW NOTE", note, true);
             if (arguments.Contains("--composition-test"))
             {
                 AtomicFile.Write(SmokeOutput("quality-notes.json"),
@@ -216,14 +216,14 @@ public partial class MainWindow : Window
             // Disclose any live-data limitation before the preview is considered ready.
             if (Regex.IsMatch(prompt, @"\bgpu\b", RegexOptions.IgnoreCase))
                 AddMessage("DATA SOURCES",
-                    "CPU, memory and disk readings are live. GPU monitoring is not connected yet; this preview does not include live GPU readings.");
-            Status("Your design is ready to preview. Apply when it feels right.", isError: false);
+                    "CPU, memory and disk readings are live. GPU monitoring is not connected yet; this preview does not include live GPU readings.", true);
+            Status("Your design is ready to preview. Apply when it feels right.", error: false);
         }
         catch (OperationCanceledException)
         {
             // Nothing has been assigned to current on this path, which is why the message can
             // promise the theme is unchanged.
-            Status("Request canceled or timed out. Your current theme is unchanged.", isError: false);
+            Status("Request canceled or timed out. Your current theme is unchanged.", error: false);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or
             JsonException or NotSupportedException or InvalidOperationException or

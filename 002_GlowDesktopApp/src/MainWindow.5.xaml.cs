@@ -140,6 +140,8 @@ public partial class MainWindow : Window
         WallpaperAssets.DirectoryPath = Path.Combine(dataDirectory, "images");
         FontCatalog.CacheDirectory = Path.Combine(dataDirectory, "fonts");
         settings = new SettingsStore(dataDirectory);
+        // AI generation can take minutes; photos use the search client's own limits.
+        http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) }; photoHttp = PhotoSearch.CreateClient();
         library = new ThemeLibrary(Path.Combine(dataDirectory, "themes"));
         session = new ThemeSession(new WindowsDesktop(Path.Combine(dataDirectory, "snapshots")), Path.Combine(dataDirectory, "recovery.json"));
         WebRuntime.DataDirectory = dataDirectory;
@@ -169,10 +171,14 @@ public partial class MainWindow : Window
         StarterCards.Children.Insert(0, ThemeCard(FunctionalScenes.Hearth, 190));
         StarterCards.Children.Insert(0, ThemeCard(CraftScenes.Atelier, 190));
         StarterCards.Children.Insert(0, ThemeCard(WebScenes.Studio, 190));
+        // The selector lists the same themes in card order, so an index picks its card.
+        ThemeSelector.ItemsSource = new[] { WebScenes.Studio, CraftScenes.Atelier, FunctionalScenes.Hearth }.Concat(StarterThemes.All).ToList();
         RenderPreview(); RefreshProvider(); RefreshActions(); Loaded += OnLoaded;
-        // Content is hidden while minimised, and the activity motion is refreshed, which
-        // presumably lets rendering pause.
-        StateChanged += (_, _) => { ((UIElement)Content).Visibility = WindowState == WindowState.Minimized ? Visibility.Hidden : Visibility.Visible; UpdateActivityMotion(); };
+    }
+
+    void ThemeSelector_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (ThemeSelector.SelectedIndex >= 0) StarterCards.Children[ThemeSelector.SelectedIndex].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using System.Runtime;
 using GlowDesktop.App.Services;
 using GlowDesktop.Core;
 
@@ -14,7 +13,7 @@ namespace GlowDesktop.App;
 
 public partial class MainWindow
 {
-    async Task RunSmokeAsync()
+    async Task LiveDesignTest()
     {
         var settings = new SettingsStore(ProductData.DirectoryPath).Load();
         var model = Array.IndexOf(arguments, "--model");
@@ -116,18 +115,18 @@ public partial class MainWindow
             throw new InvalidOperationException("Live API did not make every card red; inspect the saved generated theme.");
         // Photo edits must produce an image wallpaper with a credit and leave every widget
         // signature unchanged, in the same order.
-        if (number is 4 or 10 && (current.Wallpaper.Pattern != "image" || current.Wallpaper.Credit is null || !current.Widgets.Select(Signature).SequenceEqual(before.Widgets.Select(Signature))))
+        if (number is 4 or 10 && (current.Wallpaper.Pattern != "image" || current.Wallpaper.Credit is null || !current.Widgets.Select(WidgetJson).SequenceEqual(before.Widgets.Select(WidgetJson))))
             throw new InvalidOperationException("Photo edit changed widgets or missed the real photo.");
         // Case 8 must turn the selected widget into a countdown and case 9 into junk; all other
         // widgets must keep their signatures.
-        if (number is 8 or 9 && (WidgetBehaviors.Resolve(current.Widgets[0]).Type != (number == 8 ? "countdown" : "junk") || !current.Widgets.Skip(1).Select(Signature).SequenceEqual(before.Widgets.Skip(1).Select(Signature))))
+        if (number is 8 or 9 && (WidgetBehaviors.Resolve(current.Widgets[0]).Type != (number == 8 ? "countdown" : "junk") || !current.Widgets.Skip(1).Select(WidgetJson).SequenceEqual(before.Widgets.Skip(1).Select(WidgetJson))))
             throw new InvalidOperationException("Functional selected edit failed or changed another widget.");
         // This fails if any widget font still contains "Hind", compared without case.
         if (number == 5 && current.Widgets.Any(w => w.Design?.Font?.Contains("Hind", StringComparison.OrdinalIgnoreCase) == true))
             throw new InvalidOperationException("Font request was not fulfilled.");
         // A selected-widget edit may change only the first widget, and only as far as its
         // background becoming #B91C1C; wallpaper, palette and the other widgets must be unchanged.
-        if (number == 6 && (!current.Widgets.Skip(1).Select(Signature).SequenceEqual(before.Widgets.Skip(1).Select(Signature)) || current.Wallpaper != before.Wallpaper || current.Palette != before.Palette || current.Widgets[0].Design?.Background?.ToUpperInvariant() != "#B91C1C"))
+        if (number == 6 && (!current.Widgets.Skip(1).Select(WidgetJson).SequenceEqual(before.Widgets.Skip(1).Select(WidgetJson)) || current.Wallpaper != before.Wallpaper || current.Palette != before.Palette || current.Widgets[0].Design?.Background?.ToUpperInvariant() != "#B91C1C"))
             throw new InvalidOperationException("Selected widget edit failed or escaped its scope.");
         // A custom clock counts if one custom widget binds a "time" layer, or binds both "hours"
         // and "minutes".
@@ -142,7 +141,7 @@ public partial class MainWindow
             // its design.
             if (focus with { Design = expected.Design, RedesignRevision = expected.RedesignRevision } != expected
                 || (focus.Design with { Composition = expected.Design.Composition, Layers = expected.Design.Layers, Web = expected.Design.Web }) != expected.Design
-                || !current.Widgets.Skip(1).Select(Signature).SequenceEqual(before.Widgets.Skip(1).Select(Signature)))
+                || !current.Widgets.Skip(1).Select(WidgetJson).SequenceEqual(before.Widgets.Skip(1).Select(WidgetJson)))
                 throw new InvalidOperationException("AI redesign changed protected fields.");
             // Selecting the redesigned widget makes the studio capture below show it as the focus.
             selectedWidgetId = focus.Id;

@@ -180,8 +180,8 @@ public partial class MainWindow : Window
         // value text and line so the two compositions can be told apart.
         var artwork = new GlowDesktop.Core.RedesignArtwork("Fixture composition", [
             new("rect", second ? .6 : .03, .05, .3, .08, "accent", null, 1, .3),
-            new ("text", second ? 0.2 : 0.04, second ? 0.15 : 0.3, 0.72, 0.28, "foreground", null, 1, 1) { Text = "value", MaxPx = 64 },
-            new ("text", 0.08, second ? 0.53 : 0.73, 0.8, 0.12, "muted", null, 1, 1) { Text = "detail", MaxPx = 12 },
+            new ("text", second ? 0.2 : 0.04, second ? 0.15 : 0.3, 0.72, 0.28, "foreground", null, 1, 1) { Text = "value", FontSize = 64 },
+            new ("text", 0.08, second ? 0.53 : 0.73, 0.8, 0.12, "muted", null, 1, 1) { Text = "detail", FontSize = 12 },
             new ("line", 0.06, second ? 0.91 : 0.67, 0.85, 0, "accent", null, 1, 1)]);
         return JsonSerializer.Serialize(artwork, GlowDesktop.Core.ThemeCodec.Json);
     }

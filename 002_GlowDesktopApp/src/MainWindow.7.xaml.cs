@@ -17,7 +17,7 @@ namespace GlowDesktop.App;
 
 public partial class MainWindow : Window
 {
-    private async Task RunProbeAsync()
+    private async Task CaptureGraphicsCheck()
     {
         // The value after "--output" is taken as the folder; a missing flag gives index -1 and so
         // reads the first argument, and a trailing flag throws before the try block, so no error

@@ -14,16 +14,16 @@ namespace GlowDesktop.App;
 
 public partial class MainWindow : Window
 {
-    async Task SmokeTest()
+    async Task CustomizationTest()
     {
-        string step = SmokeArgument("--step") ?? "new";
+        string step = Argument("--step") ?? "new";
         if (step == "suite")
         {
             await SoftwareCatalogSuite();
             return;
         }
         diagnosticSettings = new SettingsStore(ProductData.DirectoryPath).Load();
-        string? source = SmokeArgument("--source"), image = SmokeArgument("--image");
+        string? source = Argument("--source"), image = Argument("--image");
         if (source is not null) current = ThemeCodec.Parse(AtomicFile.ReadBounded(source, 65536));
         if (image is not null) current = current with { Wallpaper = current.Wallpaper with
             { Pattern = "image", ImageAsset = WallpaperAssets.Import(image) } };
@@ -47,14 +47,14 @@ public partial class MainWindow : Window
         };
         // The baseline is saved before the request runs, so it exists even when generation throws.
         AtomicFile.Write(SmokeOutput("before.glowdesktop.json"), ThemeCodec.Serialize(before));
-        string? response = SmokeArgument("--response");
+        string? response = Argument("--response");
         if (response is not null)
             current = WebMigration.Ensure(ThemeRefinement.ParseAndApply(
                 AiThemeClient.NormalizeWebOutput(File.ReadAllText(response)), before, selected.Id));
         else if (step == "redesign") await RedesignSelectedAsync(new AiThemeClient(http)
         { InspectGeneratedDesign = WriteAiDiagnostic }, diagnosticSettings.Ai, SettingsStore.ReadKey(diagnosticSettings), true);
         else { PromptBox.Text = prompts[step]; if (step == "new") CreateMode.IsChecked = true;
-                await GeneratePreview(this, new RoutedEventArgs(), false); }
+                await GenerateAsync(this, new RoutedEventArgs(), false); }
         // The generated theme is written before any check, so a failing run still leaves its
         // output beside before.glowdesktop.json for comparison.
         AtomicFile.Write(SmokeOutput("generated.glowdesktop.json"), ThemeCodec.Serialize(current));
@@ -69,8 +69,8 @@ public partial class MainWindow : Window
         {
             // Every other widget must compare equal, and palette and wallpaper must be unchanged;
             // any difference means the edit leaked beyond the selection.
-            if (Comparable(before.Widgets.Where(w => w.Id != selected.Id)) !=
-                Comparable(current.Widgets.Where(w => w.Id != selected.Id))
+            if (ToTestJson(before.Widgets.Where(w => w.Id != selected.Id)) !=
+                ToTestJson(current.Widgets.Where(w => w.Id != selected.Id))
                 || before.Palette != current.Palette || before.Wallpaper != current.Wallpaper)
                 throw new Exception("Selected customization escaped into another widget or desktop.");
             if (changed.X != selected.X || changed.Y != selected.Y
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
             // Only replace, timer and counter are asked to change the function, so every other
             // step must keep kind and behavior.
             if (step is not ("replace" or "timer" or "counter") && (changed.Kind != selected.Kind
-                || Comparable(changed.Behavior) != Comparable(selected.Behavior)))
+                || ToTestJson(changed.Behavior) != ToTestJson(selected.Behavior)))
                 throw new Exception("Customization changed the function.");
             if (step == "style" && (changed.Design?.Background != "#B91C1C"
                 || changed.Design?.Foreground != "#FFF2DB" || changed.Design?.Font != "Doppio One"

@@ -17,10 +17,10 @@ namespace GlowDesktop.App;
 
 public partial class MainWindow
 {
-    private async Task RenderFontSmoke()
+    private async Task FontLibraryCheck()
     {
         var rows = new List<object>();
-        string[] faces = ["Orbitron", "Cormorant Garamond", "Caveat", "Montserrat", "Noto Nastaliq Urdu"];
+        string[] faces = ["Sora", "Fraunces", "Caveat", "Space Mono", "Bebas Neue"];
         foreach (var family in faces)
         {
             var template = WebMigration.Ensure(StarterThemes.All[0].Widgets.First(w=>w.Kind=="clock"));
@@ -87,7 +87,7 @@ public partial class MainWindow
                 }
             }
         }
-        var montserrat = FontLibrary.Find("Montserrat");
+        var montserrat = FontLibrary.Find("Space Mono");
         string montserratPath = FontCatalog.FileForHash(montserrat.Hash);
         // Refuse to overwrite the cached font unless its resolved path lies inside the data
         // directory; the trailing separator stops a sibling folder sharing the same prefix from
@@ -97,7 +97,7 @@ public partial class MainWindow
         // Plain text cannot match the catalog hash, so the next EnsureAvailableAsync call must
         // notice the mismatch and restore the file.
         await File.WriteAllTextAsync(montserratPath,"corrupted-test-font");
-        var missingTheme=WebScenes.Studio with { Font="Montserrat",Widgets=[]};
+        var missingTheme=WebScenes.Studio with { Font="Space Mono",Widgets=[]};
         await FontCatalog.EnsureAvailableAsync(missingTheme);
         if(!FontLibrary.Verify(File.ReadAllBytes(montserratPath),montserrat.Hash))throw new Exception("Corrupt font was not repaired.");
         // A second pass over the now repaired cache must also complete without throwing.

@@ -20,7 +20,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 public partial class MainWindow : Window
 {
-    public async Task RunDesignSmokeAsync()
+    public async Task VerifyFeatures()
     {
         VerifyCraftKit();
         var atelier = WidgetBehaviors.Prepare(CraftScenes.Atelier, DateTimeOffset.UtcNow);
@@ -37,20 +37,20 @@ public partial class MainWindow : Window
         SelectWidget(countdown.Id);
         if (SelectedActions.Visibility != Visibility.Visible || !RedesignButton.IsEnabled || WidgetActions.Children.Count == 0)
             throw new InvalidOperationException("Selected widget actions are unavailable.");
-        using var fixture = new HttpClient(new RedesignFixtureHandler(FixtureImage(false)));
+        using var fixture = new HttpClient(new RedesignFixtureHandler(FixtureArtwork(false)));
         var beforeFirst = current;
         var first = RedesignSelectedAsync(new AiThemeClient(fixture), new AiSettings("https://example.com/v1", "fixture", true, false, false, true, true), "fixture-key", false);
         if (RedesignButton.IsEnabled || GenerateButton.IsEnabled || CancelButton.Visibility != Visibility.Visible)
             throw new InvalidOperationException("AI busy state is not protected.");
         await first;
         SaveImage(DesignImage(current, 1600, 900), SmokeOutput("redesign-a.png"));
-        using var fixture2 = new HttpClient(new RedesignFixtureHandler(FixtureImage(true)));
+        using var fixture2 = new HttpClient(new RedesignFixtureHandler(FixtureArtwork(true)));
         var afterFirst = current;
         await RedesignSelectedAsync(new AiThemeClient(fixture2), new AiSettings("https://example.com/v1", "fixture", true, false, false, true, true), "fixture-key", false);
         SaveImage(DesignImage(current, 1600, 900), SmokeOutput("redesign-b.png"));
         if (afterFirst.Widgets.Single(w => w.Id == countdown.Id).Design == current.Widgets.Single(w => w.Id == countdown.Id).Design || !current.Widgets.Where(w => w.Id != countdown.Id).SequenceEqual(beforeFirst.Widgets.Where(w => w.Id != countdown.Id))) throw new InvalidOperationException("Redesign didn't remain fresh and scoped.");
         var beforeCancel = current;
-        using var slow = new HttpClient(new RedesignFixtureHandler(FixtureImage(false)));
+        using var slow = new HttpClient(new RedesignFixtureHandler(FixtureArtwork(false)));
         var pending = RedesignSelectedAsync(new AiThemeClient(slow), new AiSettings("https://example.com/v1", "fixture", true, false, false, true, true), "fixture-key", false);
         Cancel_Click(this, new RoutedEventArgs());
         await pending;
@@ -64,10 +64,10 @@ public partial class MainWindow : Window
         var targetId = current.Widgets.Single(w => w.Behavior?.Type == "checklist").Id;
         var preview = new RedesignArtwork("A live checklist frame", new List<VisualLayer>
         {
-            new("content", .1, .12, .8, .76, "accent", radius: 24, shape: "leaf"),
-            new("line", .04, .04, .9, 0, "accent", strokeWidth: 1, shadow: 90, blur: 48, shape: "leaf"),
-            new("rect", .02, .1, .015, .7, "accent", shadow: 90, blur: 48, shape: "leaf"),
-            new("ellipse", .89, .92, .05, .05, "accent", strokeWidth: 1, shadow: 90, blur: 48, shape: "leaf")
+            new("content", .1, .12, .8, .76, "accent", Radius: 24),
+            new("line", .04, .04, .9, 0, "accent", StrokeWidth: 1),
+            new("rect", .02, .1, .015, .7, "accent"),
+            new("ellipse", .89, .92, .05, .05, "accent", StrokeWidth: 1)
         });
         current = AiRedesign.Apply(JsonSerializer.Serialize(preview, ThemeCodec.Json), current, targetId);
         RenderPreview();

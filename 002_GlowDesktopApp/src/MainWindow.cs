@@ -22,25 +22,25 @@ public partial class MainWindow
             // Each material gets a column 0.245 of the width apart; with four materials the last
             // starts at 0.755 and ends at 0.98, inside the frame.
             layers.Add(new("material", 0.02 + i * 0.245, 0.04, 0.225, 0.32,
-                "surface", "muted", 1, 1, 16, material: VisualLayer.Materials[i]));
+                "surface", "muted", 1, 1, 16, Material: VisualLayer.Materials[i]));
             layers.Add(new("text", 0.04 + i * 0.245, 0.12, 0.185, 0.10,
-                "foreground", textSource: VisualLayer.Materials[i]));
+                "foreground", Text: VisualLayer.Materials[i]));
         }
         // Icons sit 0.108 apart, so nine icons of width 0.09 end at 0.954.
         for (var i = 0; i < VisualLayer.Icons.Length; i++)
-            layers.Add(new("icon", 0.02 + i * 0.108, 0.45, 0.09, 0.2, "none", "accent", 2, icon: VisualLayer.Icons[i]));
+            layers.Add(new("icon", 0.02 + i * 0.108, 0.45, 0.09, 0.2, "none", "accent", 2, Icon: VisualLayer.Icons[i]));
         layers.Add(new("bezier", 0.05, 0.76, 0.35, 0.17, "accent", "secondary", 2,
-            points: new() { new(0, 1), new(.1, 0), new(.7, 0), new(1, 1) }, curve: true));
+            Points: new() { new(0, 1), new(.1, 0), new(.7, 0), new(1, 1) }));
         layers.Add(new("segments", 0.50, 0.80, 0.44, 0.05, "accent",
-            source: "progress", gap: 2, steps: 24));
+            Binding: "progress", Count: 24));
         // Validation runs before drawing, so a layer the renderer would reject fails here rather
         // than as a broken image.
-        VisualLayer.Validate(layers);
+        VisualLayer.Validate(layers, 32, true);
         // Only the behavior is replaced, with checkedAt equal to duration, so the segments layer
         // draws a finished progress state.
         var widget = CraftScenes.Atelier.Widgets[1] with
         {
-            Behavior = new("progress", duration: 1500, symbol: "%", checkedAt: 1500)
+            Behavior = new("progress", Goal: 1500, Unit: "%", Value: 1500)
         };
         var visual = new System.Windows.Media.DrawingVisual();
         using (var context = visual.RenderOpen())
@@ -49,7 +49,7 @@ public partial class MainWindow
                 CraftScenes.Atelier.Palette.Background), null,
                 new Rect(0, 0, 1000, 460));
             LayerRenderer.Draw(context, layers, 1000, 460,
-                CraftScenes.Atelier, telemetry: telemetry, behavior: widget);
+                CraftScenes.Atelier, telemetry: telemetry, widget: widget);
         }
         var image = new System.Windows.Media.Imaging.RenderTargetBitmap(
             1000, 460, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);

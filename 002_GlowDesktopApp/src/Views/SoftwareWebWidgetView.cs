@@ -22,7 +22,7 @@ public sealed class SoftwareWebWidgetView:FrameworkElement{
  /// Readings are re-snapshotted on each telemetry change and again on each render, so drawing uses
  /// current values.
  /// </summary>
- void RefreshData()=>data=JsonSerializer.SerializeToElement(WebReadings.Message(widget,theme,telemetry),ThemeCodec.Json);
+ void RefreshData()=>data=JsonSerializer.SerializeToElement(WebReadings.Message(widget,theme,telemetry,0),ThemeCodec.Json);
  /// <summary>
  /// The subscribed flag keeps handlers from being attached twice across Loaded and visibility
  /// changes. Non-live views never subscribe.
