@@ -92,15 +92,15 @@ public partial class MainWindow : Window
                             : "The wallpaper has been chosen; arranging the widget symphony…", error: false);
                 }),
                 InspectDesignConcept = arguments.Contains("--composition-test")
-                    ? path => File.Copy(path,
+                    ? text => File.WriteAllText(
                         Path.Combine(AppPaths.State, $"composition-step-{++compositionStep}.json"),
-                        overwrite: true)
+                        text)
                     : null,
                 InspectGeneratedDesign = arguments.Contains("--customization-test") ||
                         arguments.Contains("--composition-test")
-                    ? path => File.Copy(path,
+                    ? text => File.WriteAllText(
                         Path.Combine(AppPaths.State, $"customization-pass-{++artworkStep}.json"),
-                        overwrite: true)
+                        text)
                     : null
             };
             ConfigureReferences(client);
