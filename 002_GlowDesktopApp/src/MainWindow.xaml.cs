@@ -57,7 +57,7 @@ public partial class MainWindow : Window
     readonly ThemeSession session;
     readonly HttpClient http;
     readonly List<Views.WidgetWindow> widgets = new();
-    ThemeManifest current;
+    ThemeManifest current = StarterThemes.All[0];
     ThemeManifest? desktopTheme;
     CancellationTokenSource? generation;
     readonly bool smoke;

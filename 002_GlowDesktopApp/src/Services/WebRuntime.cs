@@ -61,4 +61,47 @@ public static class WebRuntime
     public static bool IsAsset(string uri)
         => Uri.TryCreate(uri, UriKind.Absolute, out var u) && u.Scheme == "https" && u is { Host: "glowdesktop.local", Port: 443, Query: "", UserInfo: "", Fragment: "" }
             && u.AbsolutePath is "/index.html" or "/app.js" or "/app.css" or "/DoppioOne.ttf";
+    /// <summary>
+    /// The settings, request filter and navigation guards every widget browser shares; blocked
+    /// is called for each refused request.
+    /// </summary>
+    public static void Guard(CoreWebView2 core, string folder, Action blocked)
+    {
+        core.Settings.AreHostObjectsAllowed = false;
+        core.Settings.AreDefaultContextMenusEnabled = false;
+        core.Settings.AreDevToolsEnabled = false;
+        core.Settings.AreDefaultScriptDialogsEnabled = false;
+        core.Settings.IsStatusBarEnabled = false;
+        core.Settings.IsBuiltInErrorPageEnabled = false;
+        core.Settings.IsGeneralAutofillEnabled = false;
+        core.Settings.IsPasswordAutosaveEnabled = false;
+        // Page files come only from the local Web folder under a fixed virtual host, which the
+        // request filter below treats as allowed.
+        core.SetVirtualHostNameToFolderMapping("glowdesktop.local", folder, CoreWebView2HostResourceAccessKind.DenyCors);
+        // Every request from the page passes through the handler below; anything that is
+        // neither a font nor a local asset gets an empty 403 response.
+        core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
+        WebRuntime.MapFontFolders(core);
+        core.WebResourceRequested += (_, args) =>
+        {
+            if (!WebRuntime.IsFont(args.Request.Uri) && !WebRuntime.IsAsset(args.Request.Uri))
+            {
+                blocked();
+                args.Response = core.Environment.CreateWebResourceResponse(new MemoryStream(), 403, "Blocked", "Content-Type: text/plain");
+            }
+        };
+        core.NavigationStarting += (_, args) =>
+        {
+            if (!WebRuntime.IsPage(args.Uri))
+            {
+                args.Cancel = true;
+            }
+        };
+        // Child frames never navigate, and pop-ups, downloads and permission prompts are
+        // refused, so the page stays a single local document.
+        core.FrameNavigationStarting += (_, args) => args.Cancel = true;
+        core.NewWindowRequested += (_, args) => args.Handled = true;
+        core.DownloadStarting += (_, args) => args.Cancel = true;
+        core.PermissionRequested += (_, args) => args.State = CoreWebView2PermissionState.Deny;
+    }
 }

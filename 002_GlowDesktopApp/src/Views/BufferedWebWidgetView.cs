@@ -109,27 +109,7 @@ public sealed class BufferedWebWidgetView : Grid, IWebWidgetView
             controller.DefaultBackgroundColor = DrawingColor.Transparent;
             Resize();
             var core = controller.CoreWebView2;
-            core.Settings.AreHostObjectsAllowed = false;
-            core.Settings.AreDefaultContextMenusEnabled = false;
-            core.Settings.AreDevToolsEnabled = false;
-            core.Settings.AreDefaultScriptDialogsEnabled = false;
-            core.Settings.IsStatusBarEnabled = false;
-            core.Settings.IsBuiltInErrorPageEnabled = false;
-            core.Settings.IsGeneralAutofillEnabled = false;
-            core.Settings.IsPasswordAutosaveEnabled = false;
-            core.SetVirtualHostNameToFolderMapping("glowdesktop.local", folder, CoreWebView2HostResourceAccessKind.DenyCors);
-            core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
-            WebRuntime.MapFontFolders(core);
-            core.WebResourceRequested += (_, args) =>
-            {
-                if (!WebRuntime.IsFont(args.Request.Uri) && !WebRuntime.IsAsset(args.Request.Uri))
-                    args.Response = core.Environment.CreateWebResourceResponse(new MemoryStream(), 403, "Blocked", "Content-Type: text/plain");
-            };
-            core.NavigationStarting += (_, args) => args.Cancel = !WebRuntime.IsPage(args.Uri);
-            core.FrameNavigationStarting += (_, args) => args.Cancel = true;
-            core.NewWindowRequested += (_, args) => args.Handled = true;
-            core.DownloadStarting += (_, args) => args.Cancel = true;
-            core.PermissionRequested += (_, args) => args.State = CoreWebView2PermissionState.Deny;
+            WebRuntime.Guard(core, folder, () => { });
             core.ProcessFailed += (_, _) => Fail("Web canvas stopped. Reopen the preview to retry.");
             core.WebMessageReceived += MessageReceived;
             core.NavigationCompleted += (_, args) =>
