@@ -36,9 +36,9 @@ public static class WebMigration
             {
                 Web = new("root", new()
                 {
-                    ["root"] = Node("Layout", new { width = 0 }, "body"),
-                    ["body"] = Node("Layout", new { width = 0 }, "instrument"),
-                    ["instrument"] = Node(@base, new { tilt = 1 })
+                    ["root"] = Node("Layout", null, "body"),
+                    ["body"] = Node("Layout", null, "instrument"),
+                    ["instrument"] = Node(@base)
                 })
             }
         };

@@ -22,6 +22,7 @@ internal static class BufferedRenderProbe
         // Set before any view is created so the browser runtime data lives inside the output
         // folder.
         WebRuntime.DataDirectory = Path.Combine(output, "runtime");
+        FontCatalog.CacheDirectory = Path.Combine(output, "runtime", "fonts");
         using TelemetryService telemetry = new() { MotionEnabled = true };
         Window? window = null;
         try

@@ -26,15 +26,15 @@ public partial class MainWindow : Window
         {
             Widgets = new List<WidgetSpec>
             {
-                new("clock", "clock", "Clock", .04, .08, .35, .25, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, SingleNodeSpec("Text", new { source = "time", style = "display" }))),
-                new("note", "note", "Note", .04, .47, .35, .25, "Keep your focus.", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, SingleNodeSpec("Text", new { source = "userText", style = "heading" }))),
-                new("calendar", "calendar", "Calendar", .55, .05, .35, .36, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, SingleNodeSpec("Calendar", new { view = "month" }))),
+                new("clock", "clock", "Clock", .04, .08, .35, .25, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, SingleNodeSpec("Text", new { binding = "time", size = "display" }))),
+                new("note", "note", "Note", .04, .47, .35, .25, "Keep your focus.", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, SingleNodeSpec("Text", new { binding = "userText", size = "heading" }))),
+                new("calendar", "calendar", "Calendar", .55, .05, .35, .36, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null, SingleNodeSpec("Calendar", new { appearance = "month" }))),
                 new("performance", "performance", "System", .55, .5, .35, .36, "", new("auto", "none", "primary", "none", .8, 1, null, null, null, null, null, null, 18, 1, 20, false, "preset", null,
                 new("root", new()
                 {
                     ["root"] = WebMigration.Node("Layout", null, new[] { "stats", "chart" }),
-                    ["stats"] = WebMigration.Node("Metrics", new { layout = "rows", count = 2 }),
-                    ["chart"] = WebMigration.Node("Chart", new { metric = "cpu", minutes = 1 })
+                    ["stats"] = WebMigration.Node("Metrics", new { appearance = "rows" }),
+                    ["chart"] = WebMigration.Node("Chart", new { source = "cpu" })
                 })))
             }
         };

@@ -190,13 +190,13 @@ namespace GlowDesktop.App
             var area = System.Windows.SystemParameters.WorkArea;
             desktopTheme = desktopTheme with
             {
-                Widgets = desktopTheme.Widgets.Select(w => w.Id != window.WidgetId ? w : w with
+                Widgets = desktopTheme.Widgets.Select(w => w.Id != window.WidgetId ? w : WidgetFactory.Normalize(w with
                 {
                     X = (window.Left - area.Left) / area.Width,
                     Y = (window.Top - area.Top) / area.Height,
                     Width = window.Width / area.Width,
                     Height = window.Height / area.Height
-                }).ToList()
+                })).ToList()
             };
             // The session, the edited window, the preview and the draft are all updated from the
             // same new record, so the preview and desktop stay in sync.

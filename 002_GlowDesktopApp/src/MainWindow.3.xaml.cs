@@ -166,7 +166,7 @@ public partial class MainWindow : Window
         var web = new WebSpec(root, new Dictionary<string, WebNode>
         {
             ["root"] = WebMigration.Node("Layout", null, "text"),
-            ["text"] = WebMigration.Node("Text", new { text = "userText", style = "body" })
+            ["text"] = WebMigration.Node("Text", new { binding = "userText", size = "body" })
         });
         // The note text is markup that must be shown as literal text, never parsed or run.
         var widget = new WidgetSpec("security-note", "note", "Untrusted text", .10, .10, .65, .60,

@@ -5,7 +5,9 @@ public class ThemeCodecTests
     [Fact]
     public void BuiltInScenesRoundTripAndValidate()
     {
-        foreach (var theme in StarterThemes.All.Concat([FunctionalScenes.Hearth, CraftScenes.Atelier]))
+        // The preview migrates every widget to a web bridge before it is applied or saved.
+        foreach (var scene in StarterThemes.All.Concat([FunctionalScenes.Hearth, CraftScenes.Atelier]))
+        foreach (var theme in new[] { scene, WebMigration.Ensure(scene) })
         {
             var json = ThemeCodec.Serialize(theme);
             Assert.Equal(json, ThemeCodec.Serialize(ThemeCodec.Parse(json)));

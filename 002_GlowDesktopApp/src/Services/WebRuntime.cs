@@ -21,7 +21,8 @@ public static class WebRuntime
     public static void MapFontFolders(CoreWebView2 core)
     {
         Directory.CreateDirectory(FontCatalog.CacheDirectory);
-        core.SetVirtualHostNameToFolderMapping("bundled-fonts.glowdesktop.local", FontCatalog.BundleDirectory, CoreWebView2HostResourceAccessKind.Allow);
+        if (Directory.Exists(FontCatalog.BundleDirectory))
+            core.SetVirtualHostNameToFolderMapping("bundled-fonts.glowdesktop.local", FontCatalog.BundleDirectory, CoreWebView2HostResourceAccessKind.Allow);
         core.SetVirtualHostNameToFolderMapping("cached-fonts.glowdesktop.local", FontCatalog.CacheDirectory, CoreWebView2HostResourceAccessKind.Allow);
     }
     /// <summary>

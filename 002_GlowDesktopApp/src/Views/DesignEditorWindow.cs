@@ -777,18 +777,18 @@ public sealed class DesignEditorWindow : Window
             (spec.Y + spec.Height * node.GetProperty("y").GetDouble()) * 900));
         if (selectedKey != node.GetProperty("key").GetString()) throw new("Mouse text hit-test did not select the reading");
         colors["Text color"].SetValue("#F5F2EA");
-        fontSearch.Text = "Orbitron";
-        font.SelectedItem = "Orbitron";
+        fontSearch.Text = "Space Grotesk";
+        font.SelectedItem = "Space Grotesk";
         await PrepareFonts();
         await Task.Delay(1000);
-        if (Selected.Design.TextStyles?.GetValueOrDefault(selectedKey)?.Font != "Orbitron" ||
+        if (Selected.Design.TextStyles?.GetValueOrDefault(selectedKey)?.Font != "Space Grotesk" ||
             Selected.Design.Font != original.Design.Font)
             throw new("Individual font changed the whole widget");
         var selected = System.Text.Json.JsonSerializer.Serialize(selectedKey);
         var fontResult = await viewForText.Core.ExecuteScriptAsync(
             "(()=>{const e=[...document.querySelectorAll('[data-text-key]')].find(e=>e.dataset.textKey===" +
             selected + ");return e?getComputedStyle(e).fontFamily:null})()");
-        if (!fontResult.Contains("Orbitron"))
+        if (!fontResult.Contains("Space Grotesk"))
             throw new($"Selected font did not reach the real web renderer: {fontResult}");
         if (Result.Widgets.Count > 1 && Result.Widgets.Last() != sibling) throw new("Sibling customization changed");
         if (Selected.Kind != original.Kind || Selected.Behavior != original.Behavior || Selected.Text != original.Text)
