@@ -14,7 +14,7 @@ public sealed class AiThemeClient(HttpClient http)
     const int Repairs = 2;
     static readonly JsonSerializerOptions Compact = new(ThemeCodec.Json) { WriteIndented = false };
 
-    const string Catalog = "WEB CATALOG: design.web = {root, elements:{id:{type, props, children}}}; the root is a Layout; 2–40 elements, depth ≤ 8, ids of letters/digits/-/_; only Layout and Panel have children (≤ 12, a Panel ≥ 1). " +
+    const string Catalog = "WEB CATALOG: design.web = {root, elements:{id:{type, props, children}}}; the root is a Layout; 2–40 elements, depth ≤ 8, ids of letters/digits/-/_; every element has props {} and children [] (empty for leaves); only Layout and Panel have children (≤ 12, a Panel ≥ 1). " +
         "Layout{direction row|column, gap 0–40, padding 0–40, align start|center|end|stretch, justify start|center|end|between, grow 0–8}; Panel{Layout props, material none|paper|linen|glass|wood, tone, edge none|line|double|stitched, inset none|lifted|pressed}; " +
         "Text{binding OR text (≤ 280), size micro|caption|body|heading|hero|display, tone, align, grow, emphasis light|normal|bold|italic, tracking -0.08–0.5, case normal|upper|lower}; Progress{appearance rail|steps|ring, tone, segments 4–48, source progress|cpu|memory|disk|seconds, grow}; " +
         "Chart{source cpu|download|upload (required), appearance line|area|bars, tone, grow}; Metrics{appearance gauges|bars|rows}; Calendar{appearance month|strip}; Clock{appearance analog|digital|split}; Signal{appearance radar|spectrum}; " +
@@ -65,13 +65,13 @@ public sealed class AiThemeClient(HttpClient http)
         var actions = mode switch
         {
             "new" => "new (a fresh widget set placed on this wallpaper) or create_wallpaper (a new wallpaper is needed; then plan no geometry)",
-            "edit" => "recompose (every existing widget id and kind, new bounds) or keep (no widgets; placement stays)",
+            "edit" => "recompose (every existing widget id and kind, new bounds) or keep (widgets: []; placement stays)",
             _ => "new, recompose, keep or create_wallpaper, whichever the request needs"
         };
         var plan = await Ask(ai, key, system,
             "STEP 1, COMPOSITION PLAN. Return {action, observation, direction, protectedRegions:[{x,y,width,height}], widgets:[{id, kind, bounds:{x,y,width,height}, role anchor|support, treatment, framing floating|preserve|soft, reason}]}. " +
             $"action: {actions}. Bounds are screen fractions; 1–8 widgets, each at least 0.1 × 0.075, not overlapping, together at most about a third of the screen; exactly one anchor; kinds: {string.Join(", ", ThemeCodec.WidgetKinds)}. " +
-            (imageSent ? "Protect the wallpaper's subject with protectedRegions and keep widgets outside them." : "No image is attached: give no protectedRegions; use the quiet regions of the analysis.") + "\n" + theme, images,
+            (imageSent ? "Protect the wallpaper's subject with protectedRegions and keep widgets outside them." : "No image is attached: give protectedRegions: []; use the quiet regions of the analysis.") + "\n" + theme, images,
             reply =>
             {
                 var parsed = CompositionRules.ParseModelPlan(reply);
@@ -85,7 +85,7 @@ public sealed class AiThemeClient(HttpClient http)
         progress?.Invoke(created ? "Designing the new widgets…" : "Arranging the widgets…");
         var step = plan.Action switch
         {
-            "create_wallpaper" => $"Return the whole new theme {Whole}, with a new wallpaper (a pattern, or pattern photo with a searchQuery).",
+            "create_wallpaper" => $"Return the whole new theme {Whole}, with a new wallpaper (a pattern, or pattern photo with a searchQuery of up to 160 characters).",
             "new" => $"Return the whole new theme {Whole} with exactly the planned widgets; the wallpaper stays.",
             _ => $"Return a THEME EDIT {Edit}: give every planned widget its new design.web; geometry comes from the plan."
         };

@@ -15,6 +15,8 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<ThemeManifest> ResolvePhotoCore(ThemeManifest theme, CancellationToken ct, bool next)
     {
+        // Only a photo search is resolved; any other wallpaper stays as it is.
+        if (theme.Wallpaper.Pattern != "photo") return theme;
         var query = theme.Wallpaper.SearchQuery ?? throw new InvalidDataException("Enter a short photo subject.");
         var search = new PhotoSearch(photoHttp) { InspectFailure = liveTest ? LogPhotoSource : null };
         if (query != photoQuery || photoCandidates.Count == 0)

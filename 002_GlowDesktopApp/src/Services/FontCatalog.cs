@@ -34,14 +34,15 @@ public static class FontCatalog
         // with the app.
         var hashes = Directory.Exists(BundleDirectory) ? Directory.EnumerateFiles(BundleDirectory, "*.ttf").Select(Path.GetFileNameWithoutExtension).ToHashSet() : [];
         // Candidates are ranked by name matches in the request, design references, bundled fonts,
-        // 20 random catalog picks, the theme's own fonts and codec defaults; duplicates are
-        // removed and the list is capped at 90.
+        // 20 random catalog picks, the theme's own fonts and codec defaults; only installed or
+        // catalogued fonts are offered, duplicates are removed and the list is capped at 90.
         return Available.Where(n => request.Contains(n, StringComparison.OrdinalIgnoreCase))
             .Concat(DesignReferences.Choose(request, null, 3).SelectMany(r => r.Fonts))
             .Concat(FontLibrary.Catalog.Fonts.Where(f => hashes.Contains(f.Hash)).Select(f => f.Family))
             .Concat(FontLibrary.Catalog.Fonts.OrderBy(_ => Random.Shared.Next()).Take(20).Select(f => f.Family))
             .Concat(Used(theme))
             .Concat(ThemeCodec.Fonts)
+            .Where(n => Available.Contains(n, StringComparer.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase).Take(90).ToArray();
     }
     /// <summary>
