@@ -17,12 +17,12 @@ public sealed class ThemeLibrary(string directory)
     /// <summary>Every theme that parses and validates; the other files are only counted.</summary>
     public Contents Load()
     {
-        var result = new Contents([], 0);
-        if (!Directory.Exists(directory)) return result;
+        List<ThemeManifest> themes = [];
         int skipped = 0;
-        foreach (var file in Directory.GetFiles(directory, "*.glowdesktop.json").Order(StringComparer.OrdinalIgnoreCase))
-            try { result.Themes.Add(ThemeCodec.Parse(AtomicFile.ReadBounded(file))); }
-            catch (Exception e) when (e is InvalidDataException or IOException) { skipped++; }
-        return result with { Skipped = skipped };
+        if (Directory.Exists(directory))
+            foreach (var file in Directory.GetFiles(directory, "*.glowdesktop.json").Order(StringComparer.OrdinalIgnoreCase))
+                try { themes.Add(ThemeCodec.Parse(AtomicFile.ReadBounded(file))); }
+                catch (Exception e) when (e is InvalidDataException or IOException) { skipped++; }
+        return new(themes, skipped);
     }
 }

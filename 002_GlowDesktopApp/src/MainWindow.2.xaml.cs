@@ -184,16 +184,23 @@ public partial class MainWindow : Window
     private async void FindPhoto_Click(object sender, RoutedEventArgs e)
     {
         if (generation is not null) return;
+        if (AskText("Find a photo", "Search real landscape photography", "Search words go to Openverse, Wikimedia Commons and Wikipedia. Photos download from their listed hosts; credit stays with your theme.",
+            current.Wallpaper.SearchQuery ?? "misty pine forest", 160, "Find a wallpaper") is { } query) await SearchPhotoPreview(query, false);
+    }
+
+    /// <summary>A small dialog asking for one line of text; null when closed without a non-blank answer.</summary>
+    private string? AskText(string title, string heading, string? note, string text, int maxLength, string action)
+    {
         var panel = new StackPanel { Margin = new Thickness(24) };
-        var input = new TextBox { Text = current.Wallpaper.SearchQuery ?? "misty pine forest", MaxLength = 160, Margin = new Thickness(0, 12, 0, 12) };
-        panel.Children.Add(new TextBlock { Text = "Search real landscape photography", FontSize = 18 });
+        var input = new TextBox { Text = text, MaxLength = maxLength, Margin = new Thickness(0, 12, 0, 12) };
+        panel.Children.Add(new TextBlock { Text = heading, FontSize = 18 });
         panel.Children.Add(input);
-        panel.Children.Add(new TextBlock { Text = "Search words go to Openverse, Wikimedia Commons and Wikipedia. Photos download from their listed hosts; credit stays with your theme.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 16) });
-        var button = new Button { Content = "Find a wallpaper", IsDefault = true };
+        if (note is not null) panel.Children.Add(new TextBlock { Text = note, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 16) });
+        var button = new Button { Content = action, IsDefault = true };
         panel.Children.Add(button);
-        var dialog = new Window { Owner = this, Title = "Find a photo", Width = 470, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel, Background = WallpaperRenderer.Brush("#181818"), Foreground = WallpaperRenderer.Brush("#F2F2F2") };
+        var dialog = new Window { Owner = this, Title = title, Width = 470, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel, Background = WallpaperRenderer.Brush("#181818"), Foreground = WallpaperRenderer.Brush("#F2F2F2") };
         button.Click += (_, _) => { if (!string.IsNullOrWhiteSpace(input.Text)) dialog.DialogResult = true; };
-        if (dialog.ShowDialog() == true) await SearchPhotoPreview(input.Text.Trim(), false);
+        return dialog.ShowDialog() == true ? input.Text.Trim() : null;
     }
 
     private async void NextPhoto_Click(object sender, RoutedEventArgs e)

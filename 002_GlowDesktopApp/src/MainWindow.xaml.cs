@@ -164,14 +164,8 @@ public partial class MainWindow : Window
 
     void Install_Click(object sender, RoutedEventArgs e)
     {
-        var input = new TextBox { Margin = new Thickness(0, 12, 0, 12) };
-        var install = new Button { Content = "Install", IsDefault = true };
-        var panel = new StackPanel { Margin = new Thickness(24), Children = { new TextBlock { Text = "Paste a glowdesktop: theme link or a theme code" }, input, install } };
-        var dialog = new Window { Owner = this, Title = "Install theme", Width = 470, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = panel, Style = Style };
-        install.Click += (_, _) => dialog.DialogResult = true;
-        if (dialog.ShowDialog() != true) return;
+        if (AskText("Install theme", "Paste a glowdesktop: theme link or a theme code", null, "", 0, "Install") is not { } link) return;
         // A bare code is read as the link it would be part of.
-        var link = input.Text.Trim();
         if (CommunityTheme.ParseLink(link) is null) link = "glowdesktop:" + link;
         if (CommunityTheme.ParseLink(link) is null) Status("That is not a theme link or code.", true); else ImportCommunity(link);
     }

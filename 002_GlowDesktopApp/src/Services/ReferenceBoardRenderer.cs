@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -42,10 +41,6 @@ public static class ReferenceBoardRenderer
         var image = new RenderTargetBitmap(Math.Max(1, references.Count) * Panel, Panel, 96, 96, PixelFormats.Pbgra32);
         image.Render(visual);
         image.Freeze();
-        var encoder = new JpegBitmapEncoder { QualityLevel = 80 };
-        encoder.Frames.Add(BitmapFrame.Create(image));
-        using var stream = new MemoryStream();
-        encoder.Save(stream);
-        return (new ReferenceBoard("data:image/jpeg;base64," + Convert.ToBase64String(stream.ToArray()), [.. references.Select(r => r.Id)]), image);
+        return (new ReferenceBoard(WallpaperAnalysis.JpegDataUrl(image, 80), [.. references.Select(r => r.Id)]), image);
     }
 }

@@ -172,7 +172,7 @@ public sealed class TelemetryService : INotifyPropertyChanged, IDisposable
             }, token);
             lastJunkScan = DateTime.Now;
             Set(ref junkLabel, Bytes(scan.Bytes + bin), nameof(JunkLabel));
-                    }
+        }
         catch (OperationCanceledException) { }
         finally { scanning = false; }
     }

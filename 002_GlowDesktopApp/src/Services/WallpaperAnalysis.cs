@@ -39,14 +39,15 @@ public static class WallpaperAnalysis
         var w = theme.Wallpaper;
         var brightness = scene.Cells.Average(c => c.Brightness);
         var subject = string.Join(", ", new[] { w.Credit?.Title, w.SearchQuery, w.Pattern + " wallpaper", brightness < .35 ? "mostly dark" : brightness > .65 ? "mostly light" : "mid-toned" }.Where(s => !string.IsNullOrWhiteSpace(s)));
-        return new(subject, colors, zones, includeImage ? Jpeg(preview) : null, scene);
+        var scale = Math.Min(1, 1280.0 / preview.PixelWidth);
+        return new(subject, colors, zones, includeImage ? JpegDataUrl(scale < 1 ? new TransformedBitmap(preview, new ScaleTransform(scale, scale)) : preview, 82) : null, scene);
     }
 
-    static string Jpeg(BitmapSource image)
+    /// <summary>An image as a JPEG data URL, the form image parts are sent in.</summary>
+    internal static string JpegDataUrl(BitmapSource image, int quality)
     {
-        var scale = Math.Min(1, 1280.0 / image.PixelWidth);
-        var encoder = new JpegBitmapEncoder { QualityLevel = 82 };
-        encoder.Frames.Add(BitmapFrame.Create(scale < 1 ? new TransformedBitmap(image, new ScaleTransform(scale, scale)) : image));
+        var encoder = new JpegBitmapEncoder { QualityLevel = quality };
+        encoder.Frames.Add(BitmapFrame.Create(image));
         using var stream = new MemoryStream();
         encoder.Save(stream);
         return "data:image/jpeg;base64," + Convert.ToBase64String(stream.ToArray());

@@ -114,4 +114,21 @@ public static class WebReadings
             motion = telemetry.MotionEnabled && design.Motion != "none"
         };
     }
+
+    /// <summary>
+    /// The next message for the page, or null when the gate finds nothing new. The revision only
+    /// advances once the gate approves a message, so a message the gate rejects does not use up a
+    /// number.
+    /// </summary>
+    public static string? Next(WidgetSpec widget, ThemeManifest theme, TelemetryService telemetry, WebUpdateGate updates, ref long revision)
+    {
+        var message = Message(widget, theme, telemetry, revision + 1, updates.HasSent);
+        var envelope = JsonSerializer.SerializeToNode(message, ThemeCodec.Json)!.AsObject();
+        var prepared = updates.Prepare(envelope);
+        if (prepared is not null)
+        {
+            revision++;
+        }
+        return prepared;
+    }
 }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 namespace GlowDesktop.App.Services;
 public static class WebRuntime
@@ -53,6 +54,21 @@ public static class WebRuntime
                 new CoreWebView2EnvironmentOptions("--disable-gpu --disable-gpu-compositing " + BufferedFlags));
         return bufferedGpuEnvironment ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(DataDirectory, "web-gpu-frames-cache"),
         new CoreWebView2EnvironmentOptions(BufferedFlags));
+    }
+    /// <summary>The browser's current output as a frozen image.</summary>
+    public static async Task<BitmapSource> CaptureAsync(CoreWebView2 core)
+    {
+        using var stream = new MemoryStream();
+        await core.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);
+        stream.Position = 0;
+        return Decode(stream);
+    }
+    /// <summary>A PNG frame decoded at once and frozen, so it can be shown after the stream is gone.</summary>
+    public static BitmapSource Decode(Stream png)
+    {
+        var image = BitmapFrame.Create(png, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+        image.Freeze();
+        return image;
     }
     public static bool IsPage(string uri)
         => Uri.TryCreate(uri, UriKind.Absolute, out var u) && u.Scheme == "https" && u is { Host: "glowdesktop.local", Port: 443, AbsolutePath: "/index.html", Query: "", UserInfo: "", Fragment: "" };

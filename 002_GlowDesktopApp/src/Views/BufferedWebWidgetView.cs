@@ -194,7 +194,7 @@ public sealed class BufferedWebWidgetView : Grid, IWebWidgetView
         if (disposed || !active) return;
         var watch = Stopwatch.StartNew();
         using var frame = JsonDocument.Parse(e.ParameterObjectAsJson);
-        Show(new MemoryStream(frame.RootElement.GetProperty("data").GetBytesFromBase64()), watch);
+        using (var png = new MemoryStream(frame.RootElement.GetProperty("data").GetBytesFromBase64())) Show(WebRuntime.Decode(png), watch);
         StreamFrameCount++;
         // A refused acknowledgement ends the stream, so polling takes over.
         if (!await Stream("Page.screencastFrameAck", $"{{\"sessionId\":{frame.RootElement.GetProperty("sessionId").GetInt32()}}}") && !disposed) poll.Start();
@@ -208,27 +208,18 @@ public sealed class BufferedWebWidgetView : Grid, IWebWidgetView
         try
         {
             var watch = Stopwatch.StartNew();
-            var stream = new MemoryStream();
-            await controller.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);
-            stream.Position = 0;
-            if (!disposed) Show(stream, watch);
+            var frame = await WebRuntime.CaptureAsync(controller.CoreWebView2);
+            if (!disposed) Show(frame, watch);
         }
         catch (Exception exception) when (exception is InvalidOperationException or System.Runtime.InteropServices.COMException) { LastError = exception.Message; }
         finally { capturing = false; }
     }
 
-    void Show(Stream png, Stopwatch watch)
+    void Show(BitmapSource frame, Stopwatch watch)
     {
-        using (png) image.Source = Decode(png);
+        image.Source = frame;
         FramesCaptured++;
         LastCaptureMilliseconds = watch.Elapsed.TotalMilliseconds;
-    }
-
-    static BitmapSource Decode(Stream png)
-    {
-        var frame = BitmapFrame.Create(png, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-        frame.Freeze();
-        return frame;
     }
 
     void HostStateChanged(object? sender, EventArgs e) => Pace();
@@ -253,10 +244,8 @@ public sealed class BufferedWebWidgetView : Grid, IWebWidgetView
         if (!ready || disposed || failed) return;
         try
         {
-            var message = WebReadings.Message(widget, theme, telemetry, revision + 1, updates.HasSent);
-            var prepared = updates.Prepare(JsonSerializer.SerializeToNode(message, ThemeCodec.Json)!.AsObject());
+            var prepared = WebReadings.Next(widget, theme, telemetry, updates, ref revision);
             if (prepared is null) return;
-            revision++;
             controller!.CoreWebView2.PostWebMessageAsJson(prepared);
             MessagesSent++;
             MessageBytes += prepared.Length;
@@ -296,10 +285,7 @@ public sealed class BufferedWebWidgetView : Grid, IWebWidgetView
     {
         if (!await Rendered.Task.WaitAsync(TimeSpan.FromSeconds(25))) throw new InvalidOperationException(hint.Text);
         var watch = Stopwatch.StartNew();
-        using var stream = new MemoryStream();
-        await controller!.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream).WaitAsync(TimeSpan.FromSeconds(15));
-        stream.Position = 0;
-        var frame = Decode(stream);
+        var frame = await WebRuntime.CaptureAsync(controller!.CoreWebView2).WaitAsync(TimeSpan.FromSeconds(15));
         LastCaptureMilliseconds = watch.Elapsed.TotalMilliseconds;
         return frame;
     }

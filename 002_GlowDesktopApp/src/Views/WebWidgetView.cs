@@ -327,16 +327,11 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
         }
         try
         {
-            // The revision only advances once the gate approves a message, so a message the gate
-            // rejects does not use up a number.
-            var message = WebReadings.Message(widget, theme, telemetry, revision + 1, updates.HasSent);
-            var envelope = JsonSerializer.SerializeToNode(message, ThemeCodec.Json)!.AsObject();
-            var prepared = updates.Prepare(envelope);
+            var prepared = WebReadings.Next(widget, theme, telemetry, updates, ref revision);
             if (prepared is null)
             {
                 return;
             }
-            revision++;
             browser.CoreWebView2.PostWebMessageAsJson(prepared);
         }
         catch (Exception exception) when (exception is InvalidOperationException or System.Runtime.InteropServices.COMException)
@@ -394,12 +389,7 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
             throw new InvalidOperationException(hint.Text);
         }
 
-        using var stream = new MemoryStream();
-        await browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream).WaitAsync(TimeSpan.FromSeconds(15));
-        stream.Position = 0;
-        var image = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-        image.Freeze();
-        return image;
+        return await WebRuntime.CaptureAsync(browser.CoreWebView2).WaitAsync(TimeSpan.FromSeconds(15));
     }
 
     /// <summary>
