@@ -22,5 +22,5 @@ public static class UiMotion
 public static class AppPaths
 {
     /// <summary>Diagnostic state files, in a folder under the data folder.</summary>
-    public static string State => Directory.CreateDirectory(Path.Combine(ProductData.DirectoryPath, "state")).FullName;
+    public static string State => Directory.CreateDirectory(Path.Combine(WebRuntime.DataDirectory, "state")).FullName;
 }
