@@ -86,9 +86,9 @@ public sealed record DesignUpdate(
         // composition as it was.
         var composition = Composition ?? (Layers is { Count: > 0 } ? "custom" : d.Composition);
 
-        // A font change restyles text layers too: clear the per-layer
+        // A font change or reset restyles text layers too: clear the per-layer
         // overrides, keeping the authored colors, positions and shape.
-        var layers = Layers ?? (Font is not null && d.Layers?.Any(l => l.Font is not null) == true
+        var layers = Layers ?? ((Font is not null || reset.Contains("font")) && d.Layers?.Any(l => l.Font is not null) == true
             ? [.. d.Layers!.Select(l => l with { Font = null })]
             : d.Layers);
 

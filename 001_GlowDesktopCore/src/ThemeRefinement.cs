@@ -71,10 +71,10 @@ public sealed record ThemeRefinement(
         // then updates are applied, and new widgets are appended last.
         next.Widgets = manifest.Widgets
             .Where(w => !removed.Contains(w.Id))
-            .Select(w => edit.Font is null ? w :
+            .Select(w => edit.Font is null || DesignCatalog.Resolve(w) is not { } d ? w :
                 w with
                 {
-                    Design = DesignCatalog.Resolve(w) with { Font = null, TextStyles = w.Design?.TextStyles?.ToDictionary(p => p.Key, p => p.Value with { Font = null }), Layers = w.Design?.Layers?.Any(l => l.Font is not null) == true ? w.Design.Layers.Select(l => l with { Font = null }).ToList() : w.Design?.Layers }
+                    Design = d with { Font = null, TextStyles = d.TextStyles?.ToDictionary(p => p.Key, p => p.Value with { Font = null }), Layers = d.Layers?.Any(l => l.Font is not null) == true ? d.Layers.Select(l => l with { Font = null }).ToList() : d.Layers }
                 })
             .Select(w => updates.FirstOrDefault(u => u.Id == w.Id)?.Apply(w) ?? w)
             .Concat(added.Select(w => w is not null && w.Kind == "custom" && w.Design is not null ? w with { Design = DesignCatalog.Resolve(w) } : w))

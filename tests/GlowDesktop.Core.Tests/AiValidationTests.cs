@@ -14,6 +14,9 @@ public class AiValidationTests
         Assert.Equal(("hi", T.Palette, T.Widgets[1]), (single.Widgets[0].Text, single.Palette, single.Widgets[1]));
         Assert.Throws<InvalidDataException>(() => Refine("""{"description":"d","palette":{"accent":"#FF8800"}}""", "clock"));
         Assert.Throws<InvalidDataException>(() => Refine("""{"description":"d","widgetUpdates":[{"id":"calendar","title":"x"}]}""", "clock"));
+        var layered = T with { Widgets = [T.Widgets[0] with { Design = DesignCatalog.Resolve(T.Widgets[0]) with { Font = "Georgia", Layers = [new("text", 0, 0, 1, 1, Font: "Georgia")] } }, T.Widgets[1]] };
+        var reset = ThemeRefinement.ParseAndApply("""{"description":"d","widgetUpdates":[{"id":"clock","design":{"reset":["font"]}}]}""", layered);
+        Assert.Equal((null, null), (reset.Widgets[0].Design!.Font, reset.Widgets[0].Design!.Layers![0].Font));
     }
 
     [Fact]
