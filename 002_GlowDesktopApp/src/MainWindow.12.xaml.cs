@@ -85,7 +85,8 @@ public partial class MainWindow : Window
             checkWindow.Show();
             // A page that never signals rendered within 25 seconds aborts the check; diagnostics
             // are written only in smoke or live test runs.
-            if(!await view.Rendered.Task.WaitAsync(TimeSpan.FromSeconds(25),ct)){
+            bool rendered;try{rendered=await view.Rendered.Task.WaitAsync(TimeSpan.FromSeconds(25),ct);}catch(TimeoutException){rendered=false;}
+            if(!rendered){
                 if((smoke||liveTest)&&view.Core!=null){var path=SmokeOutput("renderer-diagnostic.json");var state=await view.Core.ExecuteScriptAsync("JSON.stringify({state:document.readyState,body:document.body?.innerText,error:window.glowdesktopRenderError})");File.WriteAllText(path,state);}
                 throw new InvalidOperationException("The web renderer could not load this design. Your widget is unchanged."+(smoke||liveTest?" "+view.LastError:""));}
             // Waits up to about three seconds for web fonts, then proceeds even if they have not

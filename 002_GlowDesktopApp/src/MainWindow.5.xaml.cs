@@ -35,9 +35,9 @@ public partial class MainWindow : Window
             {
                 window.Show();
                 if (!await view.Rendered.Task.WaitAsync(TimeSpan.FromSeconds(25))) throw new InvalidOperationException(view.LastError ?? "Web view did not render.");
-                // Wait for web fonts before measuring, since text sizes change when a fallback
-                // font is swapped out.
-                await view.Core.ExecuteScriptAsync("document.fonts.ready.then(()=>true)");
+                // Wait up to about three seconds for web fonts before measuring, since text sizes
+                // change when a fallback font is swapped out.
+                for (int fontWait = 0; fontWait < 30 && await view.Core.ExecuteScriptAsync("document.fonts.status === 'loaded'") != "true"; fontWait++) await Task.Delay(100);
                 await Task.Delay(400);
                 var first = await view.Core.ExecuteScriptAsync(WebMetricsScript);
                 SaveImage(await view.CaptureAsync(), SmokeOutput($"{widget.Id}.png"));
@@ -76,9 +76,9 @@ public partial class MainWindow : Window
                 if (view.Core.Source != uri) throw new InvalidOperationException("External navigation escaped the renderer.");
                 if (view.Core.Settings.AreHostObjectsAllowed || view.Core.Settings.AreDevToolsEnabled) throw new InvalidOperationException("Host capabilities were enabled.");
                 // The metrics strings are parsed again here because the earlier JsonDocument
-                // instances were disposed; Clone detaches each root element so it outlives its
-                // document.
-                reports.Add(new { id = widget.Id, initial = JsonDocument.Parse(first).RootElement.Clone(), changed = JsonDocument.Parse(second).RootElement.Clone(), blockedRequests = view.BlockedRequests });
+                // instances were disposed; each element is deserialized on its own, so no pooled
+                // document is left undisposed.
+                reports.Add(new { id = widget.Id, initial = JsonSerializer.Deserialize<JsonElement>(first), changed = JsonSerializer.Deserialize<JsonElement>(second), blockedRequests = view.BlockedRequests });
             }
             finally { window.Close(); }
         }

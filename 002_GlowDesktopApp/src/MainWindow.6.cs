@@ -58,9 +58,8 @@ public partial class MainWindow
             // below treat Widgets[0] as the selected widget.
             current = current with { Widgets = [focus, ..current.Widgets.Where(w => w.Id != focus.Id)] };
         }
-        var wallpaperIndex = Array.IndexOf(arguments, "--wallpaper");
-        // The value after --wallpaper is read without a bounds check, so the flag must be followed
-        // by a path.
+        // A trailing --wallpaper with no path after it counts as absent, as with the other flags.
+        var wallpaperIndex = Array.IndexOf(arguments, "--wallpaper") is var flag and >= 0 && flag + 1 < arguments.Length ? flag : -1;
         if (wallpaperIndex >= 0) current = current with { Wallpaper = new WallpaperSpec("image", 1, 0.65, 0.6, null, null, null, WallpaperAssets.Import(arguments[wallpaperIndex + 1])) };
         if (number == 15)
         {
@@ -73,7 +72,7 @@ public partial class MainWindow
         // The theme record is kept as it was before generation, so the checks below can compare
         // against it.
         var before = current;
-        var replay = Array.IndexOf(arguments, "--replay-design") is var replayIndex and >= 0 ? AtomicFile.ReadBounded(arguments[replayIndex + 1], 64 * 1024) : null;
+        var replay = Array.IndexOf(arguments, "--replay-design") is var replayIndex and >= 0 && replayIndex + 1 < arguments.Length ? AtomicFile.ReadBounded(arguments[replayIndex + 1], 64 * 1024) : null;
         // The input theme is saved before the request, so a failed run still leaves both sides for
         // comparison.
         AtomicFile.Write(SmokeOutput("before.glowdesktop.json"), ThemeCodec.Serialize(current));

@@ -27,7 +27,6 @@ public partial class MainWindow : Window
 
     private void Window_Closing(object? sender, CancelEventArgs e)
     {
-        generation?.Cancel();
         // The wallpaper is restored before anything is torn down. If the reset throws and the user
         // declines, the close is cancelled and the window stays intact, so it can be retried.
         try { session.Reset(); }
@@ -38,8 +37,9 @@ public partial class MainWindow : Window
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             { e.Cancel = true; return; }
         }
-        // Widgets and clients are only disposed once the close is sure to go ahead. A cancelled
-        // close must keep them working.
+        // A running generation is cancelled, and widgets and clients are disposed, only once the
+        // close is sure to go ahead. A cancelled close must keep them working.
+        generation?.Cancel();
         DesignActivity.Visibility = Visibility.Collapsed; activityTimer?.Stop();
         CloseWidgets();
         telemetry.Dispose(); http.Dispose(); photoHttp.Dispose();

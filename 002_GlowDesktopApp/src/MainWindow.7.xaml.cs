@@ -19,10 +19,9 @@ public partial class MainWindow : Window
 {
     private async Task CaptureGraphicsCheck()
     {
-        // The value after "--output" is taken as the folder; a missing flag gives index -1 and so
-        // reads the first argument, and a trailing flag throws before the try block, so no error
-        // file is written.
-        var output = Path.GetFullPath(arguments[Array.IndexOf(arguments, "--output") + 1]);
+        // The folder is SmokeOutput's: the value after "--output", or the data directory when the
+        // flag is missing or has no value after it.
+        var output = Path.GetDirectoryName(SmokeOutput("report.json"))!;
         Directory.CreateDirectory(output);
         try
         {

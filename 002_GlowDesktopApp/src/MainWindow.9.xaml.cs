@@ -19,7 +19,7 @@ public partial class MainWindow
 {
     private async Task FontLibraryCheck()
     {
-        var rows = new List<object>();
+        var rows = new List<object>(); var allRendered = true;
         string[] faces = ["Sora", "Fraunces", "Caveat", "Space Mono", "Bebas Neue"];
         foreach (var family in faces)
         {
@@ -33,7 +33,7 @@ public partial class MainWindow
             // The downloaded file must match the catalog hash before it is rendered.
             if (!FontLibrary.Verify(File.ReadAllBytes(FontCatalog.FileForHash(descriptor.Hash)), descriptor.Hash)) throw new Exception("Font integrity failed.");
             var typeface=new WFont(FontCatalog.Resolve(family),FontStyles.Normal,FontWeights.Normal,FontStretches.Normal);
-            bool rendered=typeface.TryGetGlyphTypeface(out var glyph);
+            bool rendered=typeface.TryGetGlyphTypeface(out var glyph); allRendered&=rendered;
             // The buffered view is used when graphics compatibility is enabled; both are disposed
             // by the using block.
             IWebWidgetView view = GraphicsCompatibility.Enabled? new BufferedWebWidgetView(spec,theme,telemetry) :
@@ -103,7 +103,7 @@ public partial class MainWindow
         // A second pass over the now repaired cache must also complete without throwing.
         await FontCatalog.EnsureAvailableAsync(missingTheme);
         await CheckFontPicker();
-        AtomicFile.Write(SmokeOutput("font-result.json"),JsonSerializer.Serialize(new{allRendered=true,catalog=FontLibrary.Catalog.Fonts.Count,
+        AtomicFile.Write(SmokeOutput("font-result.json"),JsonSerializer.Serialize(new{allRendered,catalog=FontLibrary.Catalog.Fonts.Count,
             uniqueFiles=true,integrity=true,faces=rows},ThemeCodec.Json));
     }
 }

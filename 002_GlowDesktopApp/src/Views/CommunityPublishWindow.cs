@@ -90,6 +90,6 @@ public sealed class CommunityPublishWindow : Window
                 // button.
                 var view = new Button { Content = "View published theme ↗", Margin = new Thickness(0,8,0,8) }; view.Click += (_,_) => Process.Start(new ProcessStartInfo("https://community-hub.example/themes/" + id) { UseShellExecute = true }); actions.Children.Insert(1, view);
                 cancel.Content = "Close";
-            } catch (Exception exception) when (exception is HttpRequestException or IOException or JsonException or OperationCanceledException or KeyNotFoundException or InvalidOperationException or TimeoutException or COMException) { if (!lifetime.IsCancellationRequested) { status.Text = exception is OperationCanceledException or TimeoutException ? "The upload timed out. Check your connection and try again." : exception.Message; publish.IsEnabled = true; panel.IsEnabled = true; } } };
+            } catch (Exception exception) when (exception is HttpRequestException or IOException or InvalidDataException or JsonException or OperationCanceledException or KeyNotFoundException or InvalidOperationException or TimeoutException or COMException) { if (!lifetime.IsCancellationRequested) { status.Text = exception is OperationCanceledException or TimeoutException ? "The upload timed out. Check your connection and try again." : exception.Message; publish.IsEnabled = true; panel.IsEnabled = true; } } };
     }
 }

@@ -459,6 +459,7 @@ public sealed class DesignEditorWindow : Window
         if (widget.SelectedIndex < 0) return;
         loading = true;
         selectedKey = "";
+        textOutline.Visibility = Visibility.Hidden;
         var spec = Selected;
         var design = spec.Design;
         // The text target list always starts with "Whole widget" (key ""). It then adds web text
@@ -840,7 +841,7 @@ public sealed class DesignEditorWindow : Window
             });
             if (!closed) DialogResult = true;
         }
-        catch (Exception error) when (error is InvalidDataException or IOException or HttpRequestException or OperationCanceledException)
+        catch (Exception error) when (error is InvalidDataException or IOException or UnauthorizedAccessException or HttpRequestException or OperationCanceledException)
         {
             if (!closed) status.Text = error.Message;
         }

@@ -114,7 +114,7 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
         // to a preset tile utility for the native view.
         if (spec.Kind == "custom" && spec.Design?.Layers is not { Count: > 0 })
         {
-            spec = spec with { Kind = "utility", Design = spec.Design with { Variant = "tiles", Composition = "preset", Web = null } };
+            spec = spec with { Kind = "utility", Design = DesignCatalog.Resolve(spec) with { Variant = "tiles", Composition = "preset", Web = null } };
         }
         return new(spec, palette, telemetry);
     }

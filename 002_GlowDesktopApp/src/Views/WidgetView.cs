@@ -137,7 +137,7 @@ public sealed class WidgetView : FrameworkElement
         if (!texts.TryGetValue(key, out var text))
         {
             text = new FormattedText(value, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                new Typeface(FontCatalog.Resolve(design.Font ?? theme.Font), FontStyles.Normal,
+                new Typeface(FontCatalog.Resolve(font ?? design.Font ?? theme.Font), FontStyles.Normal,
                     bold ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal),
                 size, B(color), 1)
             {
