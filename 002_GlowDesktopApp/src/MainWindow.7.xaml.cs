@@ -20,9 +20,8 @@ public partial class MainWindow : Window
     private async Task CaptureGraphicsCheck()
     {
         // The folder is SmokeOutput's: the value after "--output", or the data directory when the
-        // flag is missing or has no value after it.
+        // flag is missing or has no value after it; SmokeOutput also creates it.
         var output = Path.GetDirectoryName(SmokeOutput("report.json"))!;
-        Directory.CreateDirectory(output);
         try
         {
             // Only widgets whose border holds a BufferedWebWidgetView count; any other widget
