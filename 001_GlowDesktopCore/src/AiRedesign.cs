@@ -42,17 +42,16 @@ public static class AiRedesign
         var response = JsonSerializer.Deserialize<RedesignArtwork>(json, ThemeCodec.Json) ?? throw new InvalidDataException("No artwork returned.");
         if (string.IsNullOrWhiteSpace(response.Description) || response.Description.Length > 500 || response.Layers is not { Count: >= 4 and <= 32 })
             throw new InvalidDataException("AI returned an incomplete composition. Your widget is unchanged.");
-        var parsed = response.Layers.Select(l => l is null ? throw new InvalidDataException("Empty artwork layer.") : l with
+        var layers = response.Layers.Select(l => l is null ? throw new InvalidDataException("Empty artwork layer.") : l with
         {
             Count = l.Type is not ("ticks" or "segments") && l.Count == 0 ? 48 : l.Count,
             FontSize = l.Type != "text" && l.FontSize == 0 ? 24 : l.FontSize,
             SweepAngle = l.Type != "arc" && l.SweepAngle == 0 ? 270 : l.SweepAngle
         }).ToList();
-        VisualLayer.Validate(parsed, 32, live: true);
+        VisualLayer.Validate(layers, 32, live: true);
         var widget = current.Widgets.SingleOrDefault(w => w.Id == id) ?? throw new InvalidDataException("Select an existing widget.");
         var design = DesignCatalog.Resolve(widget);
         var previousLayers = design.Layers ?? [];
-        var layers = parsed;
         var live = layers.Where(l => l.Type == "arc" && l.Binding == "progress").ToList();
         for (int i = 0; i < layers.Count; i++)
         {

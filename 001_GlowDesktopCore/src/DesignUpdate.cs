@@ -37,7 +37,7 @@ public sealed record DesignUpdate(
         // outright — keeping a web definition under a material/layer
         // composition would silently drop (or leave stranded) the web
         // content on save.
-        if (d.Web is { } afterWeb && !WebMigration.IsBridge(afterWeb) && Web is null &&
+        if (d.Web is { } currentWeb && !WebMigration.IsBridge(currentWeb) && Web is null &&
             ((Layers is not null) ||
              (Variant is not null && Variant != d.Variant) ||
              (Composition is not null && Composition != d.Composition)))

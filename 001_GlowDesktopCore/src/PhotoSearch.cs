@@ -50,8 +50,8 @@ public sealed class PhotoSearch
  {
    static string Clean(string value,int max)=>new string(value.Where(c=>!char.IsControl(c)).Take(max).ToArray());
    if(string.IsNullOrWhiteSpace(query)||query.Length>160||query.Any(char.IsControl))throw new InvalidDataException("Enter a short photo search (up to 160 characters).");
-   Uri candidate=new("https://api.openverse.org/v1/images/?q="+Uri.EscapeDataString(query)+"&license_type=commercial&page_size=40&mature=false");
-   byte[] body=await GetAsync(candidate,1024*1024,false,ct);
+   Uri url=new("https://api.openverse.org/v1/images/?q="+Uri.EscapeDataString(query)+"&license_type=commercial&page_size=40&mature=false");
+   byte[] body=await GetAsync(url,1024*1024,false,ct);
    using JsonDocument json=JsonDocument.Parse(body);
    var photos=new List<PhotoCandidate>();
    foreach(var o in json.RootElement.GetProperty("results").EnumerateArray())
@@ -185,15 +185,14 @@ public sealed class PhotoSearch
  {
    string api="https://commons.wikimedia.org/w/api.php?action=query&generator=search&gsrsearch="+Uri.EscapeDataString(query+" filetype:bitmap")+"&gsrnamespace=6&gsrlimit=20&prop=imageinfo&iiprop=url%7Csize%7Cextmetadata&iiurlwidth=1920&format=json";
    using var doc=JsonDocument.Parse(await GetAsync(new Uri(api),2*1024*1024,false,ct));
-   var list=new List<PhotoCandidate>();
-   if(!doc.RootElement.TryGetProperty("query",out var q)||!q.TryGetProperty("pages",out var pages))return list;
+   if(!doc.RootElement.TryGetProperty("query",out var q)||!q.TryGetProperty("pages",out var pages))return [];
    return ReadCommonsPages(pages);
  }
  private static List<PhotoCandidate> ReadCommonsPages(JsonElement pages)
  {
    // Commons metadata values can contain HTML. Tags become spaces and entities are decoded before
    // control characters are removed and the text is shortened.
-   static string Clean(string value,int max)=>new string(WebUtility.HtmlDecode(Regex.Replace(value,"<[^>]*>"," ")).Where(dx=>!char.IsControl(dx)).Take(max).ToArray()).Trim();
+   static string Clean(string value,int max)=>new string(WebUtility.HtmlDecode(Regex.Replace(value,"<[^>]*>"," ")).Where(c=>!char.IsControl(c)).Take(max).ToArray()).Trim();
    var list=new List<PhotoCandidate>();
    foreach(var page in pages.EnumerateObject())
    {

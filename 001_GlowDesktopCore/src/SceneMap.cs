@@ -24,7 +24,7 @@ public static class SceneAnalysis {
  var slots=new List<SceneSlot>();
  foreach(var size in new[]{(.24,.18),(.18,.34),(.3,.12),(.2,.24)}){var (w,h)=size;var found=new List<SceneSlot>();
  // Ink is "dark" when the mean brightness under the box exceeds 0.52.
- for(double y=.04;y+h<=.94;y+=.05)for(double x=.03;x+w<=.97;x+=.05){var box=new ArtBox(Math.Round(x,3),Math.Round(y,3),w,h);var sample=Sample(baseMap,box);found.Add(new(box,Math.Round(sample.Item1,3),sample.Item2>.52?"dark":"light"));}
+ for(double y=.04;y+h<=.94;y+=.05)for(double x=.03;x+w<=.97;x+=.05){var box=new ArtBox(Math.Round(x,3),Math.Round(y,3),w,h);var sample=Sample(baseMap,box);found.Add(new(box,Math.Round(sample.Cost,3),sample.Brightness>.52?"dark":"light"));}
  // Each size keeps at most three of its cheapest boxes, skipping one that overlaps an already kept
  // box of the same width by more than 35% of its area; the four sizes have distinct widths.
  foreach(var candidate in found.OrderBy(c=>c.Cost)){if(slots.Count(p=>p.Bounds.Width==w)>=3)break;if(!slots.Where(p=>p.Bounds.Width==w).Any(p=>Intersection(p.Bounds,candidate.Bounds)>w*h*.35))slots.Add(candidate);}}

@@ -29,7 +29,6 @@ public static class WebMigration
         // mini or native; everything else gets an instrument node.
         var bridge = design.Layers is { Count: > 0 } &&
                      design.Composition is not ("composed" or "mini" or "native");
-        var @base = bridge ? "LegacyCanvas" : "Instrument";
         return widget with
         {
             Design = design with
@@ -38,7 +37,7 @@ public static class WebMigration
                 {
                     ["root"] = Node("Layout", null, "body"),
                     ["body"] = Node("Layout", null, "instrument"),
-                    ["instrument"] = Node(@base)
+                    ["instrument"] = Node(bridge ? "LegacyCanvas" : "Instrument")
                 })
             }
         };
