@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using GlowDesktop.App.Services;
 using Microsoft.Win32;
-using WinApplication = System.Windows.Application;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
@@ -11,7 +10,7 @@ using GlowDesktop.Core;
 
 namespace GlowDesktop.App;
 
-public partial class App : WinApplication
+public partial class App : Application
 {
     Mutex? instance;
     protected override void OnStartup(StartupEventArgs e)
@@ -65,7 +64,7 @@ public partial class App : WinApplication
         try
         {
             var window = new MainWindow(e.Args);
-            WinApplication.Current.MainWindow = window;
+            Application.Current.MainWindow = window;
             if (GraphicsCompatibility.Simplified && e.Args.Contains("--customization-test"))
                 window.RunWithoutDisplay();
             else

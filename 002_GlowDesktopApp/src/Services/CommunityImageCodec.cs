@@ -126,7 +126,7 @@ public sealed class CommunityImageCodec : IDisposable
 		byte[] source, bool decode, bool preview, CancellationToken ct)
 	{
 		if (pending is not null) throw new InvalidOperationException("Image conversion is already running.");
-		if (source.Length > 40L * 1024 * 1024) throw new InvalidDataException("Image exceeds the local decoding budget.");
+		if (source.Length > ImageBudget.MaxBytes) throw new InvalidDataException("Image exceeds the local decoding budget.");
 		// Input to decode must be WebP, so its header is checked before it is posted.
 		if (decode) CommunityMedia.WebpDimensions(source, false);
 		pending = new TaskCompletionSource<byte[]>();

@@ -84,13 +84,13 @@ public static class LayerRenderer
                     // Single-line text that is too wide is shrunk to fit the width; multi-line
                     // text keeps its size and wraps at the layer width instead. The size never
                     // drops below 0.5.
-                    var size = l.FontSize * (design?.Scale ?? 1); var text2 = MakeText(size); if (!text.Contains('\n') && text2.Width > r.Width) size *= r.Width / text2.Width; text2 = MakeText(Math.Max(.5, size)); text2.MaxTextWidth = Math.Max(1, r.Width);
+                    var size = l.FontSize * (design?.Scale ?? 1); var formatted = MakeText(size); if (!text.Contains('\n') && formatted.Width > r.Width) size *= r.Width / formatted.Width; formatted = MakeText(Math.Max(.5, size)); formatted.MaxTextWidth = Math.Max(1, r.Width);
                     // If the text is still too tall, it is scaled by the height ratio with a 2%
                     // margin so rounding does not leave it overflowing.
-                    if (text2.Height > r.Height) { size *= r.Height / text2.Height * .98; text2 = MakeText(Math.Max(.5, size)); text2.MaxTextWidth = Math.Max(1, r.Width); }
-                    text2.TextAlignment = l.Align == "center" ? TextAlignment.Center : l.Align == "right" ? TextAlignment.Right : TextAlignment.Left;
+                    if (formatted.Height > r.Height) { size *= r.Height / formatted.Height * .98; formatted = MakeText(Math.Max(.5, size)); formatted.MaxTextWidth = Math.Max(1, r.Width); }
+                    formatted.TextAlignment = l.Align == "center" ? TextAlignment.Center : l.Align == "right" ? TextAlignment.Right : TextAlignment.Left;
                     dc.PushClip(new RectangleGeometry(r));
-                    dc.DrawText(text2, r.TopLeft);
+                    dc.DrawText(formatted, r.TopLeft);
                     dc.Pop();
                     break;
                 case "bar":

@@ -106,7 +106,7 @@ public sealed class TelemetryService : INotifyPropertyChanged, IDisposable
         var status = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
         if (GlobalMemoryStatusEx(ref status))
         {
-            Set(ref memory, (double)status.Load, nameof(Memory));
+            Set(ref memory, status.Load, nameof(Memory));
             Set(ref memoryLabel, $"{status.Load}% · {(status.Total - status.Available) / 1073741824.0:0.0} / {status.Total / 1073741824.0:0.0} GB", nameof(MemoryLabel));
         }
         var drive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory)!);

@@ -11,18 +11,18 @@ public sealed class WindowsDesktop(string snapshotDirectory):IDesktopAdapter
  /// Capture refuses slideshow mode because a slideshow has no single file per monitor to copy, so a
  /// restore could not return the desktop to its prior state.
  /// </summary>
- public DesktopSnapshot Capture(){var i=Create();try{if((i.GetStatus()&2u)!=0)throw new InvalidOperationException("This preview build supports static wallpaper. Switch Windows Background from Slideshow to Picture before Apply.");
+ public DesktopSnapshot Capture(){var desktop=Create();try{if((desktop.GetStatus()&2u)!=0)throw new InvalidOperationException("This preview build supports static wallpaper. Switch Windows Background from Slideshow to Picture before Apply.");
  using(var s=Registry.CurrentUser.OpenSubKey(DesktopSpotlightSettingsPath))if(Convert.ToInt32(s?.GetValue("Enabled",0)??0)!=0)throw new InvalidOperationException("Switch Windows Background from Windows Spotlight to Picture before Apply.");
  // Each current wallpaper is copied into the snapshot directory under a fresh name, so a restore
  // never depends on the original file staying put; long extensions fall back to ".img", and
  // WriteThrough with Flush(true) puts the copy on disk before Apply can change anything.
- var monitors=new List<MonitorWallpaper>();uint n=i.GetMonitorDevicePathCount();for(uint k=0;k<n;k++){string monitor=i.GetMonitorDevicePathAt(k),value=i.GetWallpaper(monitor);if(!string.IsNullOrEmpty(value)&&!File.Exists(value))throw new IOException("The current wallpaper file is unavailable; a reliable restore snapshot cannot be made.");if(!string.IsNullOrEmpty(value)){Directory.CreateDirectory(snapshotDirectory);string ext=Path.GetExtension(value);if(ext.Length>8)ext=".img";string copy=Path.Combine(snapshotDirectory,Guid.NewGuid().ToString("N")+ext);using(FileStream source=File.OpenRead(value),target=new(copy,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,FileOptions.WriteThrough)){source.CopyTo(target);target.Flush(true);}value=copy;}monitors.Add(new(monitor,value));}
- if(monitors.Count==0)throw new InvalidOperationException("No desktop monitor is available.");return new(monitors,i.GetPosition(),i.GetBackgroundColor());}finally{Marshal.FinalReleaseComObject(i);}
+ var monitors=new List<MonitorWallpaper>();uint n=desktop.GetMonitorDevicePathCount();for(uint k=0;k<n;k++){string monitor=desktop.GetMonitorDevicePathAt(k),value=desktop.GetWallpaper(monitor);if(!string.IsNullOrEmpty(value)&&!File.Exists(value))throw new IOException("The current wallpaper file is unavailable; a reliable restore snapshot cannot be made.");if(!string.IsNullOrEmpty(value)){Directory.CreateDirectory(snapshotDirectory);string ext=Path.GetExtension(value);if(ext.Length>8)ext=".img";string copy=Path.Combine(snapshotDirectory,Guid.NewGuid().ToString("N")+ext);using(FileStream source=File.OpenRead(value),target=new(copy,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,FileOptions.WriteThrough)){source.CopyTo(target);target.Flush(true);}value=copy;}monitors.Add(new(monitor,value));}
+ if(monitors.Count==0)throw new InvalidOperationException("No desktop monitor is available.");return new(monitors,desktop.GetPosition(),desktop.GetBackgroundColor());}finally{Marshal.FinalReleaseComObject(desktop);}
  }
  /// <summary>
  /// A null monitor applies the picture to all monitors at once.
  /// </summary>
- public void Apply(string wallpaperPath){if(!File.Exists(wallpaperPath))throw new FileNotFoundException("Generated wallpaper is missing.");var i=Create();try{i.SetPosition(PositionFill);i.SetWallpaper(null,wallpaperPath);}finally{Marshal.FinalReleaseComObject(i);}}
+ public void Apply(string wallpaperPath){if(!File.Exists(wallpaperPath))throw new FileNotFoundException("Generated wallpaper is missing.");var desktop=Create();try{desktop.SetPosition(PositionFill);desktop.SetWallpaper(null,wallpaperPath);}finally{Marshal.FinalReleaseComObject(desktop);}}
  public void Restore(DesktopSnapshot snapshot){
   // Snapshots come back from storage, so the count is limited to 1 to 64 monitors and the position
   // to 0 to 5 before any setting is touched.
@@ -30,7 +30,7 @@ public sealed class WindowsDesktop(string snapshotDirectory):IDesktopAdapter
   // Every file is checked before the first change, so a missing file leaves the desktop and the
   // snapshot as they were instead of restoring only some monitors.
   foreach(var item in snapshot.Wallpapers)if(!string.IsNullOrEmpty(item.Path)&&!File.Exists(item.Path))throw new IOException("A previous wallpaper file is missing. Recovery has been retained.");
-  var i=Create();try{i.SetPosition(snapshot.Position);i.SetBackgroundColor(snapshot.BackgroundColor);foreach(var item in snapshot.Wallpapers)i.SetWallpaper(item.Monitor,item.Path);}finally{Marshal.FinalReleaseComObject(i);}
+  var desktop=Create();try{desktop.SetPosition(snapshot.Position);desktop.SetBackgroundColor(snapshot.BackgroundColor);foreach(var item in snapshot.Wallpapers)desktop.SetWallpaper(item.Monitor,item.Path);}finally{Marshal.FinalReleaseComObject(desktop);}
  }
  private static IDesktopWallpaper Create(){Type type=Type.GetTypeFromCLSID(new Guid("C2CF3110-460E-4FC1-B9D0-8A1C0C9CC4BD"),true)!;return(IDesktopWallpaper)Activator.CreateInstance(type)!;}
  /// <summary>
