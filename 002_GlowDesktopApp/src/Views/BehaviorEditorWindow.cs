@@ -41,7 +41,7 @@ public sealed partial class BehaviorEditorWindow : Window
         Label("Checklist · one item per line, up to 12", items);
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 14, 0, 10) };
         panel.Children.Add(status);
-        void Visibility(object? _, SelectionChangedEventArgs __)
+        void EnableFields(object? _, SelectionChangedEventArgs __)
         {
             var kind = (string)type.SelectedItem;
             target.IsEnabled = kind == "countdown";
@@ -52,7 +52,7 @@ public sealed partial class BehaviorEditorWindow : Window
         }
         // This runs once by hand so the enabled fields match the starting function before any
         // selection change; the handler ignores both arguments.
-        type.SelectionChanged += Visibility; Visibility(null, null!);
+        type.SelectionChanged += EnableFields; EnableFields(null, null!);
         var save = new Button { Content = "Keep function settings", IsDefault = true };
         panel.Children.Add(save);
         // A blank or unparsable number (or deadline) is shown in the status text, and the dialog

@@ -74,11 +74,11 @@ public sealed class BufferedWebWidgetView : Grid, IWebWidgetView
         System.Windows.Automation.AutomationProperties.SetName(this, widget.Title + ", web canvas");
     }
 
-    public void Update(WidgetSpec updated, ThemeManifest palette)
+    public void Update(WidgetSpec updated, ThemeManifest theme)
     {
         Unsubscribe();
         widget = WebMigration.Ensure(updated);
-        theme = palette;
+        this.theme = theme;
         updates = new(widget);
         Pace();
     }

@@ -71,9 +71,8 @@ public sealed class CommunityPublishWindow : Window
                 // directory. Any other value uploads no wallpaper.
                 byte[]? background = null; var identifier = theme.Wallpaper.ImageAsset; if (identifier is not null && Guid.TryParseExact(identifier, "N", out _)) {
                     var local = Path.Combine(WallpaperAssets.DirectoryPath, identifier + ".png");
-                    // The limit is 40 × 1,048,576 = 41,943,040 bytes. It is checked before the
-                    // whole file is read into memory.
-                    if (new FileInfo(local).Length > 40 * 1_048_576L) throw new InvalidDataException("Local image exceeds the sharing budget.");
+                    // The limit is checked before the whole file is read into memory.
+                    if (new FileInfo(local).Length > ImageBudget.MaxBytes) throw new InvalidDataException("Local image exceeds the sharing budget.");
                     background = await codec.Convert(await File.ReadAllBytesAsync(local, lifetime.Token), false, false, lifetime.Token);
                 }
                 // Integer division truncates: 1,500 bytes shows as 1 KB and anything under 1,024

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using GlowDesktop.App.Services;
 using GlowDesktop.Core;
 using Microsoft.Web.WebView2.Core;
-using CoreApp = System.Windows.Application;
 
 namespace GlowDesktop.App.Views;
 
@@ -46,7 +45,7 @@ public sealed class DesignEditorWindow : Window
         Visibility = Visibility.Hidden
     };
     private readonly Dictionary<string, Border> handles = [];
-    private readonly ComboBox widget = new();
+    private readonly ComboBox widgetList = new();
     private readonly ComboBox textTarget = new();
     private readonly ComboBox font = new()
     {
@@ -111,10 +110,10 @@ public sealed class DesignEditorWindow : Window
 
     public ThemeManifest Result { get; private set; }
     /// <summary>
-    /// Only valid while widget.SelectedIndex is not negative. The widget list is built once from
+    /// Only valid while widgetList.SelectedIndex is not negative. The widget list is built once from
     /// Result.Widgets, so indexes line up only while the widget count and order stay unchanged.
     /// </summary>
-    private WidgetSpec Selected => Result.Widgets[widget.SelectedIndex];
+    private WidgetSpec Selected => Result.Widgets[widgetList.SelectedIndex];
 
     public DesignEditorWindow(ThemeManifest theme, TelemetryService telemetry, string selectedId)
     {
@@ -128,7 +127,7 @@ public sealed class DesignEditorWindow : Window
         MinWidth = 1040;
         MinHeight = 700;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Style = (Style)CoreApp.Current.FindResource(typeof(Window));
+        Style = (Style)Application.Current.FindResource(typeof(Window));
         root = new Grid
         {
             Margin = new(24),
@@ -147,7 +146,7 @@ public sealed class DesignEditorWindow : Window
         intro.Children.Add(new TextBlock
         {
             Text = "Make it yours.",
-            Style = (Style)CoreApp.Current.FindResource("Heading"),
+            Style = (Style)Application.Current.FindResource("Heading"),
             FontSize = 28
         });
         intro.Children.Add(new TextBlock
@@ -222,20 +221,20 @@ public sealed class DesignEditorWindow : Window
         preview.LostMouseCapture += (_, _) => FinishDrag(false);
         PreviewKeyDown += EditorKey;
 
-        var scroll = new Grid();
-        scroll.RowDefinitions.Add(new());
-        scroll.RowDefinitions.Add(new() { Height = GridLength.Auto });
-        Grid.SetColumn(scroll, 1);
-        root.Children.Add(scroll);
+        var sidebar = new Grid();
+        sidebar.RowDefinitions.Add(new());
+        sidebar.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        Grid.SetColumn(sidebar, 1);
+        root.Children.Add(sidebar);
         var scroller = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
-        scroll.Children.Add(scroller);
+        sidebar.Children.Add(scroller);
         panel = new() { Margin = new(0, 0, 12, 0) };
         scroller.Content = panel;
-        widget.ItemsSource = Result.Widgets.Select(w => $"{w.Title} · {w.Kind}").ToList();
-        Field("SELECTED WIDGET", widget);
+        widgetList.ItemsSource = Result.Widgets.Select(w => $"{w.Title} · {w.Kind}").ToList();
+        Field("SELECTED WIDGET", widgetList);
         Field("TEXT TO STYLE · OR CLICK IT ON THE CANVAS", textTarget);
         // A virtualizing panel keeps the font drop-down usable with a list of more than a thousand
         // families.
@@ -266,7 +265,7 @@ public sealed class DesignEditorWindow : Window
         };
         font.SelectionChanged += async (_, _) =>
         {
-            if (loading || widget.SelectedIndex < 0) return;
+            if (loading || widgetList.SelectedIndex < 0) return;
             var value = font.SelectedItem as string;
             if (value == "(Inherit font)") value = null;
             var spec = Selected;
@@ -406,12 +405,12 @@ public sealed class DesignEditorWindow : Window
         panel.Children.Add(reset);
         var side = new StackPanel { Margin = new(0, 12, 12, 0) };
         Grid.SetRow(side, 1);
-        scroll.Children.Add(side);
+        sidebar.Children.Add(side);
         side.Children.Add(status);
         keep = new Button
         {
             Content = "Keep this design",
-            Style = (Style)CoreApp.Current.FindResource("PrimaryButton"),
+            Style = (Style)Application.Current.FindResource("PrimaryButton"),
             Margin = new(0, 8, 0, 8)
         };
         keep.Click += async (_, _) => await SaveAsync();
@@ -425,7 +424,7 @@ public sealed class DesignEditorWindow : Window
         side.Children.Add(cancel);
 
         // Loading the new widget resets the text target to the whole widget.
-        widget.SelectionChanged += (_, _) => LoadWidget();
+        widgetList.SelectionChanged += (_, _) => LoadWidget();
         textTarget.SelectionChanged += (_, _) =>
         {
             if (loading) return;
@@ -435,8 +434,8 @@ public sealed class DesignEditorWindow : Window
             textOutline.Visibility = Visibility.Hidden;
             LoadTextControls();
         };
-        undo.Click += (_, _) => Undo(false);
-        redo.Click += (_, _) => Undo(true);
+        undo.Click += (_, _) => UndoOrRedo(false);
+        redo.Click += (_, _) => UndoOrRedo(true);
         // Marks the window closed before disposing, so pending async continuations see closed and
         // stop touching the UI.
         Closed += (_, _) =>
@@ -447,7 +446,7 @@ public sealed class DesignEditorWindow : Window
         };
         // When selectedId is not found, FindIndex returns -1 and the first widget is used. Setting
         // the index raises SelectionChanged, which runs the first LoadWidget.
-        widget.SelectedIndex = Math.Max(0, Result.Widgets.FindIndex(w => w.Id == selectedId));
+        widgetList.SelectedIndex = Math.Max(0, Result.Widgets.FindIndex(w => w.Id == selectedId));
     }
 
     /// <summary>
@@ -456,7 +455,7 @@ public sealed class DesignEditorWindow : Window
     /// </summary>
     private void LoadWidget()
     {
-        if (widget.SelectedIndex < 0) return;
+        if (widgetList.SelectedIndex < 0) return;
         loading = true;
         selectedKey = "";
         textOutline.Visibility = Visibility.Hidden;
@@ -683,7 +682,7 @@ public sealed class DesignEditorWindow : Window
     /// so the two stacks stay symmetric. Redo entries are kept, because Remember is not called
     /// here.
     /// </summary>
-    private void Undo(bool forward)
+    private void UndoOrRedo(bool forward)
     {
         var stack = forward ? future : past;
         var other = forward ? past : future;
@@ -738,11 +737,11 @@ public sealed class DesignEditorWindow : Window
         MoveGesture(new(450, 430));
         FinishDrag(false);
         if (Selected.X == beforeDrag.X && Selected.Y == beforeDrag.Y) throw new("Drag did not move widget");
-        var moved = Selected;
-        Undo(false);
+        var afterDrag = Selected;
+        UndoOrRedo(false);
         if (Selected != beforeDrag) throw new("Drag undo failed");
-        Undo(true);
-        if (Selected != moved) throw new("Drag redo failed");
+        UndoOrRedo(true);
+        if (Selected != afterDrag) throw new("Drag redo failed");
         foreach (var edge in new[] { "n", "s", "e", "w", "nw", "ne", "sw", "se" })
         {
             var before = Selected;
@@ -931,7 +930,7 @@ public sealed class DesignEditorWindow : Window
                 point.Y >= w.Y * 900 && point.Y <= (w.Y + w.Height) * 900);
             if (widget is null) return;
             if (Selected.Id != widget.Id)
-                this.widget.SelectedIndex = Result.Widgets.FindIndex(w => w.Id == widget.Id);
+                widgetList.SelectedIndex = Result.Widgets.FindIndex(w => w.Id == widget.Id);
         }
 
         // The canvas must hold focus so Esc reaches EditorKey during the drag.
@@ -1047,7 +1046,7 @@ public sealed class DesignEditorWindow : Window
             e.Key is Key.Z or Key.Y &&
             Keyboard.FocusedElement is not System.Windows.Controls.TextBox)
         {
-            Undo(e.Key == Key.Y);
+            UndoOrRedo(e.Key == Key.Y);
             e.Handled = true;
         }
     }

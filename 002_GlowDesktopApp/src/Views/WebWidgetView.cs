@@ -67,7 +67,7 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
     public string WidgetId => widget.Id;
 
     /// <summary>Applies a transactional replacement without recreating the browser.</summary>
-    public void Update(WidgetSpec updated, ThemeManifest palette)
+    public void Update(WidgetSpec updated, ThemeManifest theme)
     {
         // Drops the telemetry subscription and any junk observation under the old spec, so the
         // reverse step below runs for the same widget type that started it.
@@ -77,7 +77,7 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
         }
 
         widget = updated;
-        theme = palette;
+        this.theme = theme;
         // A fresh gate means the next message for the new spec is sent as a first, complete
         // message.
         updates = new WebUpdateGate(widget);
@@ -108,7 +108,7 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
         AutomationProperties.SetName(this, widget.Title + ", web canvas");
     }
 
-    private WidgetView Fallback(WidgetSpec spec, ThemeManifest palette)
+    private WidgetView Fallback(WidgetSpec spec, ThemeManifest theme)
     {
         // A custom widget with no layers has nothing for the native view to draw, so it falls back
         // to a preset tile utility for the native view.
@@ -116,7 +116,7 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
         {
             spec = spec with { Kind = "utility", Design = DesignCatalog.Resolve(spec) with { Variant = "tiles", Composition = "preset", Web = null } };
         }
-        return new(spec, palette, telemetry);
+        return new(spec, theme, telemetry);
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
@@ -198,7 +198,7 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
                     Fail("Web canvas could not load. Native view shown.");
                 }
             };
-            core.Navigate("https://glowdesktop.local/index.html");
+            core.Navigate(WebRuntime.Page);
             // If the page has not reported a rendered frame within 20 seconds, the native view
             // stays in place with a timeout hint.
             await Task.WhenAny(Rendered.Task, Task.Delay(20_000));
@@ -397,14 +397,14 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
     /// the page's text overlap measurement (MainWindow's metrics script: overlap, outside, texts,
     /// backgroundOpacity, contentOpacity…).
     /// </summary>
-    public async Task<JsonDocument> CollisionJsonAsync(WidgetSpec spec, ThemeManifest palette)
+    public async Task<JsonDocument> CollisionJsonAsync(WidgetSpec spec, ThemeManifest theme)
     {
         var painted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         void Painted(object? sender, CoreWebView2WebMessageReceivedEventArgs e) { if (WebProtocol.MessageKind(e.WebMessageAsJson) == "rendered") painted.TrySetResult(); }
         browser.CoreWebView2.WebMessageReceived += Painted;
         try
         {
-            Update(spec, palette);
+            Update(spec, theme);
             await painted.Task.WaitAsync(TimeSpan.FromSeconds(10));
         }
         finally { browser.CoreWebView2.WebMessageReceived -= Painted; }

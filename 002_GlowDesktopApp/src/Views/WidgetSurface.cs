@@ -42,7 +42,7 @@ public static class WidgetSurface
             return new WidgetView(widget, theme, telemetry);
         }
 
-        var shell = new System.Windows.Controls.Border
+        return new System.Windows.Controls.Border
         {
             Background = WallpaperRenderer.Brush(widget.Design.Background ?? theme.Palette.Surface),
             CornerRadius = new CornerRadius(widget.Design.Radius),
@@ -55,6 +55,5 @@ public static class WidgetSurface
                 VerticalAlignment = VerticalAlignment.Center
             }
         };
-        return shell;
     }
 }
