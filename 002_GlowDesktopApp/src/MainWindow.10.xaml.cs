@@ -68,7 +68,7 @@ public partial class MainWindow : Window
                 scenario,
                 seconds = timer.Elapsed.TotalSeconds,
                 cpuSeconds = processes.Sum(p => p.Value.CpuSeconds - (beforeProcesses.TryGetValue(p.Key, out var old) ? old.CpuSeconds : 0)),
-                workingSetMb = processes.Sum(p => p.Value.WorkingSet) / 1048576.0,
+                workingSetMb = processes.Sum(p => p.Value.PrivateMemory) / 1048576.0,
                 processes = processes.Count,
                 widgets = views.Select((view, index) => new
                 {

@@ -57,8 +57,8 @@ public partial class MainWindow : Window
                 if(check.RootElement.GetProperty("texts").GetArrayLength()==0) throw new Exception("Lost saved canvas text.");
                 SaveImage(await view.CaptureAsync(),SmokeOutput("migrated-"+widget.Id+".png"));
             }
-            WidgetSpec note=unified.Widgets[0];
-            if(!PreciseEdits.TryApply("bg transparent kardo text nahi",unified,note.Id,out ThemeManifest transparent)) throw new Exception("Exact transparency request failed.");
+            WidgetSpec target=unified.Widgets[0];
+            if(!PreciseEdits.TryApply("bg transparent kardo text nahi",unified,target.Id,out ThemeManifest transparent)) throw new Exception("Exact transparency request failed.");
             using(JsonDocument edited=await view.CollisionJsonAsync(transparent.Widgets[0],transparent))
             {
                 // Opacity values are compared as strings, so "0" and "1" must match the renderer's
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
             }
             // The restore request starts from the transparent manifest and must bring back text
             // only, so the background must stay at "0".
-            if(!PreciseEdits.TryApply("texts transperent nahi karnay wapas visible karo",transparent,note.Id,out ThemeManifest restored)) throw new Exception("Restore text request failed.");
+            if(!PreciseEdits.TryApply("texts transperent nahi karnay wapas visible karo",transparent,target.Id,out ThemeManifest restored)) throw new Exception("Restore text request failed.");
             using(JsonDocument visible=await view.CollisionJsonAsync(restored.Widgets[0],restored))
             {
                 if(visible.RootElement.GetProperty("backgroundOpacity").GetString()!="0"||visible.RootElement.GetProperty("contentOpacity").GetString()!="1") throw new Exception("Restore text restored background.");

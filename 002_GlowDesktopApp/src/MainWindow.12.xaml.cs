@@ -12,9 +12,9 @@ public partial class MainWindow : Window
         var clock=StudioScenes.Workshop.Widgets[0]with{X=0,Y=0};
         // The widget is placed at the origin so its size in pixels is its fractional size times a
         // 1600 × 900 canvas.
-        var dynamic=new WidgetView(clock,StudioScenes.Workshop,telemetry){Width=clock.Width*1600,Height=clock.Height*900};
-        dynamic.Measure(new Size(dynamic.Width,dynamic.Height));dynamic.Arrange(new Rect(0,0,dynamic.Width,dynamic.Height));
-        var clockMap=new RenderTargetBitmap((int)dynamic.Width,(int)dynamic.Height,96,96,PixelFormats.Pbgra32);clockMap.Render(dynamic);
+        var clockView=new WidgetView(clock,StudioScenes.Workshop,telemetry){Width=clock.Width*1600,Height=clock.Height*900};
+        clockView.Measure(new Size(clockView.Width,clockView.Height));clockView.Arrange(new Rect(0,0,clockView.Width,clockView.Height));
+        var clockMap=new RenderTargetBitmap((int)clockView.Width,(int)clockView.Height,96,96,PixelFormats.Pbgra32);clockMap.Render(clockView);
         var clockPixels=new byte[clockMap.PixelWidth*clockMap.PixelHeight*4];clockMap.CopyPixels(clockPixels,clockMap.PixelWidth*4,0);
         // Counts strongly opaque pixels (alpha above 200) in a fixed band that expects the time
         // digits near the top left; fewer than 2000 means the live time is treated as invisible.

@@ -12,7 +12,7 @@ public partial class MainWindow : Window
     int aiDiagnostics;
 
     /// <summary>The views whose WebView2 processes SampleProcesses reads.</summary>
-    private sealed class AnimationSmoke { public IWebWidgetView[] views = []; }
+    private sealed class SampledViews { public IWebWidgetView[] views = []; }
 
     /// <summary>
     /// Pixels of the widget drawn by the software renderer at animation phase frame × 0.55 s, the
@@ -25,9 +25,9 @@ public partial class MainWindow : Window
     private void WriteAiDiagnostic(string text) => File.WriteAllText(SmokeOutput($"ai-diagnostic-{++aiDiagnostics}.json"), text);
 
     /// <summary>CPU seconds and memory of the views' WebView2 processes and this process.</summary>
-    private static Dictionary<int, (double CpuSeconds, long WorkingSet)> ProcessSnapshot(ref BufferedWebWidgetView[] views)
+    private static Dictionary<int, (double CpuSeconds, long PrivateMemory)> ProcessSnapshot(ref BufferedWebWidgetView[] views)
     {
-        var smoke = new AnimationSmoke { views = views };
-        return SampleProcesses(ref smoke);
+        var sampled = new SampledViews { views = views };
+        return SampleProcesses(ref sampled);
     }
 }

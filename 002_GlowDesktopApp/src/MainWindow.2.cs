@@ -10,14 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using WPFButton = System.Windows.Controls.Button;
-using WPFCanvas = System.Windows.Controls.Canvas;
-using WPFControl = System.Windows.Controls.Control;
-using WPFCursors = System.Windows.Input.Cursors;
-using WPFHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WPFImage = System.Windows.Controls.Image;
-using WPFSize = System.Windows.Size;
-using WPFVisibility = System.Windows.Visibility;
 
 namespace GlowDesktop.App
 {
@@ -86,7 +78,7 @@ namespace GlowDesktop.App
                 else
                 {
                     surface = WidgetSurface.Create(spec, current, telemetry, true);
-                    border = new Border { Child = surface, Background = System.Windows.Media.Brushes.Transparent, Focusable = true, Cursor = WPFCursors.Hand, ToolTip = spec.Title + " · Click to select for AI · Double-click to customize" };
+                    border = new Border { Child = surface, Background = System.Windows.Media.Brushes.Transparent, Focusable = true, Cursor = Cursors.Hand, ToolTip = spec.Title + " · Click to select for AI · Double-click to customize" };
                     // Clicks are ignored while a generation is running. Handling the event stops
                     // it from reaching the canvas, and a double click opens the customizer instead
                     // of selecting.
@@ -103,12 +95,12 @@ namespace GlowDesktop.App
                 // widget's title shows up without rebuilding its view.
                 border.ToolTip = spec.Title + " · Click to select for AI · Double-click to customize";
                 System.Windows.Automation.AutomationProperties.SetName(border, "Select " + spec.Title + " for AI editing");
-                WPFCanvas.SetLeft(border, spec.X * 1600);
-                WPFCanvas.SetTop(border, spec.Y * 900);
+                Canvas.SetLeft(border, spec.X * 1600);
+                Canvas.SetTop(border, spec.Y * 900);
                 // Z-order follows the widget's position in the theme list, starting at 1 so every
                 // widget sits above the wallpaper image; selection outlines use 100 to stay on
                 // top.
-                WPFCanvas.SetZIndex(border, current.Widgets.IndexOf(spec) + 1);
+                Canvas.SetZIndex(border, current.Widgets.IndexOf(spec) + 1);
                 if (spec.Id == selectedWidgetId) AddSelectionOutline(spec);
             }
             ThemeName.Text = current.Name;
@@ -130,7 +122,7 @@ namespace GlowDesktop.App
             {
                 Tag = "selection", Width = spec.Width * 1600, Height = spec.Height * 900, BorderBrush = WallpaperRenderer.Brush("#FF922E"), BorderThickness = new Thickness(3), CornerRadius = new CornerRadius(8), IsHitTestVisible = false
             };
-            WPFCanvas.SetLeft(outline, spec.X * 1600); WPFCanvas.SetTop(outline, spec.Y * 900); WPFCanvas.SetZIndex(outline, 100); PreviewCanvas.Children.Add(outline);
+            Canvas.SetLeft(outline, spec.X * 1600); Canvas.SetTop(outline, spec.Y * 900); Canvas.SetZIndex(outline, 100); PreviewCanvas.Children.Add(outline);
         }
 
         private void Apply_Click(object sender, RoutedEventArgs e)
@@ -323,7 +315,7 @@ namespace GlowDesktop.App
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e) => generation?.Cancel();
-        private void Suggestion_Click(object sender, RoutedEventArgs e) { SelectWidget(null); PromptBox.Text = (string)((WPFButton)sender).Tag; AutoMode.IsChecked = true; PromptBox.Focus(); }
+        private void Suggestion_Click(object sender, RoutedEventArgs e) { SelectWidget(null); PromptBox.Text = (string)((Button)sender).Tag; AutoMode.IsChecked = true; PromptBox.Focus(); }
         private void Settings_Click(object sender, RoutedEventArgs e)
         {
             if (generation is not null) { Status("Wait for the current request or cancel it before changing providers."); return; }
@@ -339,14 +331,14 @@ namespace GlowDesktop.App
                 // This assumes a configured endpoint is an absolute URI; if Uri throws, the catch
                 // block shows the setup prompt instead.
                 ProviderStatus.Text = incomplete ? "Set up AI to create" : "API · " + new Uri(values.Ai.Endpoint).Host;
-                SetupHint.Visibility = incomplete ? WPFVisibility.Visible : WPFVisibility.Collapsed;
+                SetupHint.Visibility = incomplete ? Visibility.Visible : Visibility.Collapsed;
             }
-            catch (Exception) { ProviderStatus.Text = "Provider setup needed"; SetupHint.Visibility = WPFVisibility.Visible; }
+            catch (Exception) { ProviderStatus.Text = "Provider setup needed"; SetupHint.Visibility = Visibility.Visible; }
         }
         private void Studio_Click(object sender, RoutedEventArgs e) => ShowStudio();
         private void ShowStudio()
         {
-            StudioPanel.Visibility = WPFVisibility.Visible; LibraryPanel.Visibility = WPFVisibility.Collapsed; PageTitle.Text = "Design studio";
+            StudioPanel.Visibility = Visibility.Visible; LibraryPanel.Visibility = Visibility.Collapsed; PageTitle.Text = "Design studio";
             StudioNav.Background = WallpaperRenderer.Brush("#3C3C3C"); StudioNav.Foreground = WallpaperRenderer.Brush("#FF922E"); LibraryNav.Background = System.Windows.Media.Brushes.Transparent; LibraryNav.Foreground = WallpaperRenderer.Brush("#F5F2EA");
             UiMotion.Reveal(StudioPanel);
         }
@@ -356,8 +348,8 @@ namespace GlowDesktop.App
             {
                 LibraryCards.Children.Clear(); var saved = library.Load();
                 foreach (ThemeManifest theme in saved.Themes) LibraryCards.Children.Add(ThemeCard(theme, 260));
-                LibraryEmpty.Visibility = saved.Themes.Count == 0 ? WPFVisibility.Visible : WPFVisibility.Collapsed;
-                StudioPanel.Visibility = WPFVisibility.Collapsed; LibraryPanel.Visibility = WPFVisibility.Visible; PageTitle.Text = "My collection";
+                LibraryEmpty.Visibility = saved.Themes.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+                StudioPanel.Visibility = Visibility.Collapsed; LibraryPanel.Visibility = Visibility.Visible; PageTitle.Text = "My collection";
                 LibraryNav.Background = WallpaperRenderer.Brush("#3C3C3C"); LibraryNav.Foreground = WallpaperRenderer.Brush("#FF922E"); StudioNav.Background = System.Windows.Media.Brushes.Transparent; StudioNav.Foreground = WallpaperRenderer.Brush("#F5F2EA");
                 UiMotion.Reveal(LibraryPanel);
                 if (saved.Skipped > 0) Status($"Skipped {saved.Skipped} invalid theme file(s).", true);
@@ -392,7 +384,7 @@ namespace GlowDesktop.App
             // The generation mode applies only to whole-desktop generation, so it is hidden while
             // a widget is selected.
             GenerationMode.IsEnabled = generation is null && selectedWidgetId is null;
-            GenerationMode.Visibility = selectedWidgetId is null ? WPFVisibility.Visible : WPFVisibility.Collapsed;
+            GenerationMode.Visibility = selectedWidgetId is null ? Visibility.Visible : Visibility.Collapsed;
             PreviewUndoButton.IsEnabled = previewHistory.Count > 0 && generation is null;
             FindPhotoButton.IsEnabled = NextPhotoButton.IsEnabled = AddWidgetButton.IsEnabled = generation is null;
             SurpriseButton.IsEnabled = generation is null;

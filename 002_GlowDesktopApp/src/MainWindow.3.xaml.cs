@@ -162,8 +162,7 @@ public partial class MainWindow : Window
     }
     async Task SecurityCheck()
     {
-        var root = "root";
-        var web = new WebSpec(root, new Dictionary<string, WebNode>
+        var web = new WebSpec("root", new Dictionary<string, WebNode>
         {
             ["root"] = WebMigration.Node("Layout", null, "text"),
             ["text"] = WebMigration.Node("Text", new { binding = "userText", size = "body" })

@@ -193,8 +193,7 @@ public partial class MainWindow : Window
     private void CaptureStudio(string name)
     {
         UpdateLayout();
-        var surface = (FrameworkElement)Content;
-        CaptureSurface(surface, name);
+        CaptureSurface((FrameworkElement)Content, name);
     }
 
     private void CaptureSurface(FrameworkElement surface, string name)

@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             // generation marked as running.
             generation = new CancellationTokenSource();
             RefreshActions();
-            ((ContentControl)GenerateButton).Content = "Designing your desktop…";
+            GenerateButton.Content = "Designing your desktop…";
             CancelButton.Visibility = Visibility.Visible;
             AddMessage("YOU", prompt, false);
             Status($"Designing with {new Uri(stored.Ai.Endpoint).Host}…", error: false);
@@ -134,13 +134,13 @@ public partial class MainWindow : Window
             // Captured before ResolvePhoto, which can turn a "photo" pattern into "image"; the
             // refinement runs only for that transition on a newly created design with no photo
             // warning.
-            var applyWallpaper = created.Wallpaper.Pattern == "photo";
+            var photoRequested = created.Wallpaper.Pattern == "photo";
             // Read now for the same reason: the refinement call overwrites LastGeneratedWasNew.
-            bool created1 = client.LastGeneratedWasNew;
+            bool createdNew = client.LastGeneratedWasNew;
             created = await ResolvePhoto(created, generation.Token, false);
             // Once the photo is in place, a second pass refines the widgets around it
             // while the wallpaper itself stays unchanged.
-            if (applyWallpaper && created1 && created.Wallpaper.Pattern == "image" &&
+            if (photoRequested && createdNew && created.Wallpaper.Pattern == "image" &&
                 photoWarning is null)
             {
                 Status("Matching new widgets to the selected wallpaper…", error: false);
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
             ThemeCodec.Serialize(created);
             created = await VerifyOrRepairWeb(created, current, stored.Ai, key, generation.Token);
             // Preserve provenance even when the new design passed through edit mode.
-            created = created with { Origin = created1 ? null : current.Origin };
+            created = created with { Origin = createdNew ? null : current.Origin };
             if (retainedWallpaper is not null)
             {
                 created = created with { Wallpaper = retainedWallpaper };
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
             // Remembered before current is replaced, so the previous design can be restored.
             RememberPreview();
             current = created;
-            lastGenerationCreated = created1;
+            lastGenerationCreated = createdNew;
             RenderPreview();
             SaveDraft();
             UiMotion.Reveal(PreviewCanvas);
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
             // precise-edit path and the missing-key path, where generation may still be null.
             generation?.Dispose();
             generation = null;
-            ((ContentControl)GenerateButton).Content = "✧  Generate preview";
+            GenerateButton.Content = "✧  Generate preview";
             CancelButton.Visibility = Visibility.Collapsed;
             // Called after generation is cleared, so the actions are enabled again.
             RefreshActions();

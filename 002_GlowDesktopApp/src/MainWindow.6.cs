@@ -16,9 +16,9 @@ public partial class MainWindow
     async Task LiveDesignTest()
     {
         var settings = new SettingsStore(ProductData.DirectoryPath).Load();
-        var model = Array.IndexOf(arguments, "--model");
-        if (model >= 0 && model + 1 < arguments.Length)
-            settings = settings with { Ai = settings.Ai with { Model = arguments[model + 1] } };
+        var modelIndex = Array.IndexOf(arguments, "--model");
+        if (modelIndex >= 0 && modelIndex + 1 < arguments.Length)
+            settings = settings with { Ai = settings.Ai with { Model = arguments[modelIndex + 1] } };
         // With no --case the run uses case 0; a value that is not a number makes int.Parse throw.
         var number = Array.IndexOf(arguments, "--case") is var index and >= 0 && index + 1 < arguments.Length ? int.Parse(arguments[index + 1]) : 0;
         string[] prompts = [
@@ -41,14 +41,14 @@ public partial class MainWindow
         ];
         // The case number indexes prompts, so it must fall within the 16 entries.
         if (number < 0 || number >= prompts.Length) throw new InvalidDataException("Unknown diagnostic case.");
-        var source = Array.IndexOf(arguments, "--source");
-        if (source >= 0 && source + 1 < arguments.Length)
-            current = ThemeCodec.Parse(AtomicFile.ReadBounded(arguments[source + 1], 64 * 1024));
+        var sourceIndex = Array.IndexOf(arguments, "--source");
+        if (sourceIndex >= 0 && sourceIndex + 1 < arguments.Length)
+            current = ThemeCodec.Parse(AtomicFile.ReadBounded(arguments[sourceIndex + 1], 64 * 1024));
         // Cases 11 and 12 without --source start from the Hearth scene, because they need a
         // countdown widget to redesign.
-        if (number is 11 or 12 && source < 0)
+        if (number is 11 or 12 && sourceIndex < 0)
             current = WidgetBehaviors.Prepare(FunctionalScenes.Hearth, DateTimeOffset.UtcNow);
-        if (number is 11 or 12 && source < 0)
+        if (number is 11 or 12 && sourceIndex < 0)
         {
             // Single throws unless exactly one widget has kind "countdown", so the scene must keep
             // exactly one.

@@ -144,12 +144,12 @@ public partial class MainWindow : Window
         elements["body"] = GlowDesktop.Core.WebMigration.Node(type, props) ;
         return new GlowDesktop.Core.WebSpec(root, elements);
     }
-    private static Dictionary<int, (double Cpu, long Memory)> SampleProcesses(ref AnimationSmoke smoke)
+    private static Dictionary<int, (double Cpu, long Memory)> SampleProcesses(ref SampledViews sampled)
     {
         var result = new Dictionary<int, (double Cpu, long Memory)>();
         // Samples every WebView2 browser process of the first view plus this process. Distinct
         // keeps an id that appears in both from being sampled twice.
-        var ids = smoke.views[0].Core.Environment.GetProcessInfos().Select(p => p.ProcessId).Append(Environment.ProcessId).Distinct();
+        var ids = sampled.views[0].Core.Environment.GetProcessInfos().Select(p => p.ProcessId).Append(Environment.ProcessId).Distinct();
         foreach (var id in ids)
         {
             // A process can exit between being listed and being opened. GetProcessById then throws

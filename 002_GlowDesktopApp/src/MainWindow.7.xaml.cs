@@ -10,8 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
-using WpfPoint = System.Windows.Point;
-using WpfPanel = System.Windows.Controls.Panel;
 
 namespace GlowDesktop.App;
 
@@ -43,8 +41,7 @@ public partial class MainWindow : Window
             var metrics = new List<object>();
             foreach (var view in views)
             {
-                var image = await view.CaptureAsync();
-                SaveImage(image, Path.Combine(output, view.WidgetId + ".png"));
+                SaveImage(await view.CaptureAsync(), Path.Combine(output, view.WidgetId + ".png"));
                 metrics.Add(new
                 {
                     widget = view.WidgetId,
@@ -58,7 +55,7 @@ public partial class MainWindow : Window
             }
             // The whole window content is rendered at 96 DPI with sizes rounded up, so a
             // 1279.5-wide layout gives a 1280-pixel image.
-            var container = (FrameworkElement)((ContentControl)this).Content;
+            var container = (FrameworkElement)Content;
             var composite = new RenderTargetBitmap((int)Math.Ceiling(container.ActualWidth), (int)Math.Ceiling(container.ActualHeight), 96, 96, PixelFormats.Pbgra32);
             composite.Render(container);
             SaveImage(composite, Path.Combine(output, "studio.png"));
@@ -78,8 +75,7 @@ public partial class MainWindow : Window
                     if (view.LastError is not null)
                         throw new InvalidOperationException(view.LastError);
                     var content = await view.Core.ExecuteScriptAsync(WebMetricsScript);
-                    var image = await view.CaptureAsync();
-                    SaveImage(image, Path.Combine(output, view.WidgetId + "-after.png"));
+                    SaveImage(await view.CaptureAsync(), Path.Combine(output, view.WidgetId + "-after.png"));
                     // The rate divides new frames by the measured elapsed time: 1800 frames over
                     // 60.5 s gives about 29.8 fps.
                     afterMetrics.Add(new

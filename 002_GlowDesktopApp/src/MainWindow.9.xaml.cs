@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using WFont = System.Windows.Media.Typeface;
 
 namespace GlowDesktop.App;
 
@@ -32,7 +31,7 @@ public partial class MainWindow
             var descriptor = FontLibrary.Find(family);
             // The downloaded file must match the catalog hash before it is rendered.
             if (!FontLibrary.Verify(File.ReadAllBytes(FontCatalog.FileForHash(descriptor.Hash)), descriptor.Hash)) throw new Exception("Font integrity failed.");
-            var typeface=new WFont(FontCatalog.Resolve(family),FontStyles.Normal,FontWeights.Normal,FontStretches.Normal);
+            var typeface=new Typeface(FontCatalog.Resolve(family),FontStyles.Normal,FontWeights.Normal,FontStretches.Normal);
             bool rendered=typeface.TryGetGlyphTypeface(out var glyph); allRendered&=rendered;
             // The buffered view is used when graphics compatibility is enabled; both are disposed
             // by the using block.
@@ -40,7 +39,7 @@ public partial class MainWindow
                 new WebWidgetView(spec,theme,telemetry);
             using (view)
             {
-                var element=(FrameworkElement)(object)view;
+                var element=(FrameworkElement)view;
                 element.Width=800;element.Height=360;
                 var window=new Window{Owner=this,Title=$"Font verification · {family}",
                     Content=view,Width=820,Height=400,ShowInTaskbar=false,ShowActivated=false};
@@ -73,11 +72,10 @@ public partial class MainWindow
                     }
                     var width = await view.Core!.ExecuteScriptAsync(
                         $"(()=>{{const c=document.createElement('canvas').getContext('2d');c.font='48px '+{expected};return c.measureText('Glow Desktop 0123456789').width}})()");
-                    var widthText=width;
                     // Short pause before capture so the page can paint after the font loads.
                     await Task.Delay(150);
                     SaveImage(await view.CaptureAsync(),SmokeOutput($"{family.Replace(' ','-')}.png"));
-                    rows.Add(new{family,loaded=true,rendered,names=glyph?.FamilyNames.Values.ToArray(),width=widthText,size=descriptor.Bytes});
+                    rows.Add(new{family,loaded=true,rendered,names=glyph?.FamilyNames.Values.ToArray(),width,size=descriptor.Bytes});
                 }
                 finally
                 {
@@ -87,19 +85,19 @@ public partial class MainWindow
                 }
             }
         }
-        var montserrat = FontLibrary.Find("Space Mono");
-        string montserratPath = FontCatalog.FileForHash(montserrat.Hash);
+        var spaceMono = FontLibrary.Find("Space Mono");
+        string spaceMonoPath = FontCatalog.FileForHash(spaceMono.Hash);
         // Refuse to overwrite the cached font unless its resolved path lies inside the data
         // directory; the trailing separator stops a sibling folder sharing the same prefix from
         // passing.
-        if(!Path.GetFullPath(montserratPath).StartsWith(Path.GetFullPath(dataDirectory)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))
+        if(!Path.GetFullPath(spaceMonoPath).StartsWith(Path.GetFullPath(dataDirectory)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))
             throw new Exception("Diagnostic font cache must be isolated.");
         // Plain text cannot match the catalog hash, so the next EnsureAvailableAsync call must
         // notice the mismatch and restore the file.
-        await File.WriteAllTextAsync(montserratPath,"corrupted-test-font");
+        await File.WriteAllTextAsync(spaceMonoPath,"corrupted-test-font");
         var missingTheme=WebScenes.Studio with { Font="Space Mono",Widgets=[]};
         await FontCatalog.EnsureAvailableAsync(missingTheme);
-        if(!FontLibrary.Verify(File.ReadAllBytes(montserratPath),montserrat.Hash))throw new Exception("Corrupt font was not repaired.");
+        if(!FontLibrary.Verify(File.ReadAllBytes(spaceMonoPath),spaceMono.Hash))throw new Exception("Corrupt font was not repaired.");
         // A second pass over the now repaired cache must also complete without throwing.
         await FontCatalog.EnsureAvailableAsync(missingTheme);
         await CheckFontPicker();

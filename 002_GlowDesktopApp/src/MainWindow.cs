@@ -8,7 +8,6 @@ using System.Windows.Media.Imaging;
 using GlowDesktop.App.Services;
 using GlowDesktop.App.Views;
 using GlowDesktop.Core;
-using MicrosoftWebView = Microsoft.Web.WebView2.Wpf;
 
 namespace GlowDesktop.App;
 

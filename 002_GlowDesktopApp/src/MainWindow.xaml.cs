@@ -321,10 +321,10 @@ public partial class MainWindow : Window
         // The 2560 by 1440 random noise image is hard to compress, which stresses the codec's size
         // handling. Every fourth byte is the alpha channel and is set to opaque. The fixed seed 12
         // keeps runs reproducible.
-        var limit = new byte[2560 * 1440 * 4];
-        new Random(12).NextBytes(limit);
-        for (var i = 3; i < limit.Length; i += 4) limit[i] = 255;
-        var noisy = BitmapSource.Create(2560, 1440, 96, 96, PixelFormats.Bgra32, null, limit, 2560 * 4);
+        var noise = new byte[2560 * 1440 * 4];
+        new Random(12).NextBytes(noise);
+        for (var i = 3; i < noise.Length; i += 4) noise[i] = 255;
+        var noisy = BitmapSource.Create(2560, 1440, 96, 96, PixelFormats.Bgra32, null, noise, 2560 * 4);
         using var noisyInput = new MemoryStream();
         var noisyEncoder = new PngBitmapEncoder();
         noisyEncoder.Frames.Add(BitmapFrame.Create(noisy));
