@@ -30,7 +30,7 @@ async function page(web) {
   const $ = s => w.document.querySelector(s)
   return { w, sent, send, next, $ }
 }
-const folio = () => JSON.parse(read('../../../001_GlowDesktopCore/Assets/folio.json'))
+const folio = () => JSON.parse(read('../../../GlowDesktop.Core/Assets/folio.json'))
 
 test('renders the folio scene with its readings, progress and fonts', async () => {
   const { send, $ } = await page(folio())
