@@ -40,7 +40,8 @@ public partial class MainWindow : Window
 
     const string SurprisePrompt = "Surprise me with a beautiful, original desktop designed around this exact wallpaper. Keep the wallpaper unchanged. Analyze its subject, face, focal points, visual style, lighting and quiet spaces before planning. Choose a cohesive art direction, expressive typography and a small useful set of widgets with a real-time clock and live CPU/memory/disk readings. Place them thoughtfully in negative space, keep the main subject visible, and make the widgets feel part of the image. Use the WebView/json-render catalog, creative shapes and readable hierarchy rather than repeating large cards. Never invent unsupported readings. Make a fresh composition instead of reusing the previous widget layout. Preview only.";
 
-    const string WebMetricsScript =
+    /// <summary>The page measurement script, also for WebWidgetView.CollisionJsonAsync.</summary>
+    internal const string WebMetricsScript =
         "(()=>{ const widget=document.querySelector('.widget'),paint=document.querySelector('.widget-backdrop'),els=[...document.querySelectorAll('[data-part=text]')];\r\n" +
         "const rects=els.map(e=>e.getBoundingClientRect());let overlap=false,outside=false;\r\n" +
         "for(let i=0;i<els.length;i++){const a=rects[i];for(let j=i+1;j<els.length;j++){const b=rects[j];if(!els[i].contains(els[j])&&!els[j].contains(els[i])&&Math.min(a.right,b.right)-Math.max(a.left,b.left)>2&&Math.min(a.bottom,b.bottom)-Math.max(a.top,b.top)>2)overlap=true;}\r\n" +

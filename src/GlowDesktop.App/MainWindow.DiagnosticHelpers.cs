@@ -7,8 +7,6 @@ namespace GlowDesktop.App;
 
 public partial class MainWindow : Window
 {
-    /// <summary>The page measurement script, for WebWidgetView.CollisionJsonAsync.</summary>
-    internal const string MetricsScript = WebMetricsScript;
     int aiDiagnostics;
 
     /// <summary>The views whose WebView2 processes SampleProcesses reads.</summary>

@@ -8,7 +8,7 @@ namespace GlowDesktop.App;
 
 #pragma warning disable CA1416
 public partial class MainWindow : Window {
-  sealed partial class RedesignFixtureHandler : HttpMessageHandler {
+  private sealed class RedesignFixtureHandler(string artwork) : HttpMessageHandler {
     protected override async Task<HttpResponseMessage> SendAsync(
         HttpRequestMessage request, CancellationToken ct) {
       // Cancelling ct ends the wait with a TaskCanceledException, so no reply is returned.

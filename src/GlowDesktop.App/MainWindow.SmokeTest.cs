@@ -192,8 +192,4 @@ public partial class MainWindow : Window
     }
 
     private sealed record ProtectedTestRegion(string Label, GlowDesktop.Core.ArtBox Bounds);
-
-    private sealed partial class RedesignFixtureHandler(string artwork) : HttpMessageHandler
-    {
-    }
 }

@@ -409,7 +409,7 @@ public sealed class WebWidgetView : Grid, IWebWidgetView, IDisposable
         }
         finally { browser.CoreWebView2.WebMessageReceived -= Painted; }
         await browser.CoreWebView2.ExecuteScriptAsync("document.fonts.ready.then(()=>true)");
-        return JsonDocument.Parse(await browser.CoreWebView2.ExecuteScriptAsync(MainWindow.MetricsScript));
+        return JsonDocument.Parse(await browser.CoreWebView2.ExecuteScriptAsync(MainWindow.WebMetricsScript));
     }
 
     private void HostClosing(object? sender, CancelEventArgs args)
