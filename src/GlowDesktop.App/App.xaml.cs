@@ -49,9 +49,9 @@ public partial class App : Application
         {
             if (diagnostic)
             {
-                int output = Array.IndexOf(e.Args, "--output");
+                int outputIndex = Array.IndexOf(e.Args, "--output");
                 // The report is written only when a folder value follows "--output".
-                if (output >= 0 && output + 1 < e.Args.Length) { Directory.CreateDirectory(e.Args[output + 1]); File.WriteAllText(Path.Combine(e.Args[output + 1], "smoke-error.txt"), args.Exception.ToString()); }
+                if (outputIndex >= 0 && outputIndex + 1 < e.Args.Length) { Directory.CreateDirectory(e.Args[outputIndex + 1]); File.WriteAllText(Path.Combine(e.Args[outputIndex + 1], "smoke-error.txt"), args.Exception.ToString()); }
                 args.Handled = true;
                 Shutdown(1);
                 return;
@@ -79,8 +79,8 @@ public partial class App : Application
                 MessageBox.Show("Glow Desktop could not start: " + ex.Message, "Glow Desktop");
             else
             {
-                int output = Array.IndexOf(e.Args, "--output");
-                if (output >= 0 && output + 1 < e.Args.Length) { Directory.CreateDirectory(e.Args[output + 1]); File.WriteAllText(Path.Combine(e.Args[output + 1], "smoke-error.txt"), ex.ToString()); }
+                int outputIndex = Array.IndexOf(e.Args, "--output");
+                if (outputIndex >= 0 && outputIndex + 1 < e.Args.Length) { Directory.CreateDirectory(e.Args[outputIndex + 1]); File.WriteAllText(Path.Combine(e.Args[outputIndex + 1], "smoke-error.txt"), ex.ToString()); }
             }
             Shutdown(1);
         }
